@@ -1,0 +1,9 @@
+namespace BraviVex.Core;
+
+/// <summary>
+/// Has no members.
+/// </summary>
+public class Class1
+{
+
+}
