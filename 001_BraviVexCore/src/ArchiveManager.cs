@@ -271,7 +271,7 @@ public sealed class ArchiveManager : IArchiveManager
                 }
             }
 
-            return archives.OrderBy(a => a.Timestamp).ToList();
+            return archives.OrderByDescending(a => a.Timestamp).ToList();
         }
         catch (Exception ex)
         {

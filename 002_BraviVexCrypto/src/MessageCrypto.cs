@@ -10,7 +10,7 @@ public sealed class MessageCrypto : IMessageCrypto
     private const int NonceSize = 12;
     private const int SymmetricKeySize = 32;
     private const int RecipientKeyHashSize = 20;
-    private static readonly ChaCha20Poly1305 EncryptionAlgorithm = AeadAlgorithm.ChaCha20Poly1305;
+    private static readonly NSec.Cryptography.ChaCha20Poly1305 EncryptionAlgorithm = AeadAlgorithm.ChaCha20Poly1305;
 
     public MessageCrypto()
     {

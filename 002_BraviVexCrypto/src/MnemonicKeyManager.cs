@@ -121,7 +121,7 @@ public sealed class MnemonicKeyManager
 
         using var hkdf = new HKDF(HashAlgorithmName.SHA256, ikm, salt);
         var okm = new byte[32];
-        hkdf.DeriveKey(infoBytes, okm);
+        hkdf.DeriveKey(infoBytes, okm, ReadOnlySpan<byte>.Empty);
 
         CryptographicOperations.ZeroMemory(ikm);
         return okm;
