@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using Nethereum.Contracts.Standards.ENS;
-using Nethereum.ENS.PublicResolver.ContractDefinition;
+using Nethereum.Contracts.Standards.ENS.PublicResolver.ContractDefinition;
 using Nethereum.Web3;
 
 namespace BraviVex.Identity;
@@ -140,9 +140,9 @@ public sealed class EnsResolver : IEnsResolver, IDisposable
                     // HexToBytes throws on non-hex characters; that lands in the catch below and
                     // leaves the key null. An odd-length string silently drops its last digit.
                     encryptionPublicKey = HexToBytes(enckeyHex);
-                    // Exactly 32 bytes is accepted: "0x" plus 64 hex digits gives 32; anything
-                    // else is treated as absent rather than an error.
-                    if (encryptionPublicKey.Length != 32)
+                    // Exactly 1184 bytes (an ML-KEM-768 public key) is accepted: "0x" plus 2368
+                    // hex digits; anything else is treated as absent rather than an error.
+                    if (encryptionPublicKey.Length != 1184)
                         encryptionPublicKey = null; // Wrong length — ignore
                 }
             }

@@ -5,7 +5,7 @@ namespace BraviVex.Storage;
 /// Repräsentiert sowohl eingehende als auch ausgehende Lightning-Zahlungen,
 /// die mit BraviVex-Nachrichten verknüpft sind.
 /// </summary>
-public sealed class PaymentRecord
+public sealed partial class PaymentRecord
 {
     /// <summary>Eindeutige ID dieses Zahlungseintrags.</summary>
     public Guid Id { get; init; } = Guid.NewGuid();

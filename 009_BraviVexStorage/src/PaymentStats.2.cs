@@ -3,7 +3,7 @@ namespace BraviVex.Storage;
 /// <summary>
 /// Payment statistics for a date range.
 /// </summary>
-public sealed class PaymentStats
+public sealed partial class PaymentStats
 {
 	/// <summary>
 	/// Number of sent payments.
@@ -14,16 +14,6 @@ public sealed class PaymentStats
 	/// Number of received payments.
 	/// </summary>
 	public int ReceivedCount { get; set; }
-
-	/// <summary>
-	/// Total satoshis sent.
-	/// </summary>
-	public long TotalSentSats { get; set; }
-
-	/// <summary>
-	/// Total satoshis received.
-	/// </summary>
-	public long TotalReceivedSats { get; set; }
 
 	/// <summary>
 	/// Total fees paid (satoshis).

@@ -3,7 +3,7 @@ namespace BraviVex.Storage;
 /// <summary>
 /// Aggregierte Zahlungsstatistiken für einen BraviVex-Account.
 /// </summary>
-public sealed class PaymentStats
+public sealed partial class PaymentStats
 {
     /// <summary>Gesamtbetrag ausgehend (gesendete Zahlungen) in Sats.</summary>
     public long TotalSentSats { get; init; }

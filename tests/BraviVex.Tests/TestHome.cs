@@ -15,3 +15,16 @@ internal static class TestHome
         return home;
     }
 }
+
+internal static class Ports
+{
+    /// <summary>A loopback TCP port that is free now.</summary>
+    public static int Free()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}

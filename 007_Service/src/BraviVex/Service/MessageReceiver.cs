@@ -186,9 +186,9 @@ public sealed class MessageReceiver : BackgroundService
                 senderKeyStatus = keyStatus?.ToString();
 
                 senderKeyCompromised = keyStatus == KeyStatus.Compromised;
-                // Only Current whitelists; Compromised, Superseded and null all leave
+                // Only Active whitelists; Compromised, Superseded and null all leave
                 // isWhitelisted false and end in rejection below.
-                isWhitelisted = keyStatus == KeyStatus.Current;
+                isWhitelisted = keyStatus == KeyStatus.Active;
 
                 if (senderKeyCompromised)
                 {
@@ -221,7 +221,7 @@ public sealed class MessageReceiver : BackgroundService
         }
 
         // Every non-self path, including a missing contact book, arrives here with isWhitelisted
-        // false unless the key status was Current.
+        // false unless the key status was Active.
         if (!isWhitelisted)
         {
             _logger.LogInformation("Rejected message {MessageId} from non-whitelisted sender {Sender}",
