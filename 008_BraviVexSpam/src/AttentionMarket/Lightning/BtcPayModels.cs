@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace BraviVex.Spam.AttentionMarket.Lightning;
@@ -162,4 +163,46 @@ public sealed record BtcPayCheckoutOptions
     /// </summary>
     [JsonPropertyName("paymentMethods")]
     public string[]? PaymentMethods { get; init; }
+}
+
+/// <summary>
+/// One payment method entry of a BTCPay invoice
+/// </summary>
+public sealed record BtcPayPaymentMethod
+{
+    /// <summary>
+    /// Payment method identifier (for example "BTC-LN")
+    /// </summary>
+    [JsonPropertyName("paymentMethodId")]
+    public string PaymentMethodId { get; init; } = "";
+
+    /// <summary>
+    /// Where to pay: the BOLT11 invoice for Lightning
+    /// </summary>
+    [JsonPropertyName("destination")]
+    public string Destination { get; init; } = "";
+
+    /// <summary>
+    /// Payment link (for example "lightning:lnbc...")
+    /// </summary>
+    [JsonPropertyName("paymentLink")]
+    public string? PaymentLink { get; init; }
+
+    /// <summary>
+    /// Amount to pay in this payment method's currency
+    /// </summary>
+    [JsonPropertyName("amount")]
+    public decimal Amount { get; init; }
+
+    /// <summary>
+    /// Amount still due
+    /// </summary>
+    [JsonPropertyName("due")]
+    public decimal Due { get; init; }
+
+    /// <summary>
+    /// Method-specific details; for Lightning the payment hash and, once paid, the preimage
+    /// </summary>
+    [JsonPropertyName("additionalData")]
+    public Dictionary<string, JsonElement>? AdditionalData { get; init; }
 }

@@ -228,10 +228,11 @@ public sealed partial class LnurlInvoiceService : IInvoiceService, IDisposable
     }
 
     /// <summary>
-    /// Takes the 52 characters after the first "1p" in the string. At 5 bits per character that is
-    /// 260 bits, which ConvertBits turns into 32 whole bytes and drops the 4 leftover bits.
+    /// Reads the "p" tagged field ("pp5": type p, length 52) that follows the separator "1" and the
+    /// 7 timestamp characters. At 5 bits per character its 52 characters are 260 bits, which
+    /// ConvertBits turns into 32 whole bytes and drops the 4 leftover bits.
     /// </summary>
-    [GeneratedRegex(@"1p([a-z0-9]{52})", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"1[qpzry9x8gf2tvdw0s3jn54khce6mua7l]{7}pp5([qpzry9x8gf2tvdw0s3jn54khce6mua7l]{52})", RegexOptions.IgnoreCase)]
     private static partial Regex PaymentHashRegex();
 
     private static byte[] ExtractPaymentHash(string bolt11)
