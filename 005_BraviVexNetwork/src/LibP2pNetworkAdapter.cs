@@ -166,8 +166,8 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
             // Issue 10.1: Persist the peer identity. A freshly generated identity changes the
             // PeerId every run and breaks bootstrap/relay address-book continuity. Load the
             // stored key when available, otherwise generate one and persist it so the PeerId is stable.
-            Nethermind.Libp2p.Core.Identity? persistedIdentity = await LoadOrCreateIdentityAsync(_settings, _logger, ct)
-                .ConfigureAwait(false);
+            Nethermind.Libp2p.Core.Identity? persistedIdentity = _initialIdentity
+                ?? await LoadOrCreateIdentityAsync(_settings, _logger, ct).ConfigureAwait(false);
 
             // A null result from persistence falls back to a new Ed25519 identity, whose PeerId
             // changes on each run.
@@ -343,7 +343,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
             {
                 try
                 {
-                    _natManager = new NatTraversalManager(_settings.NatTraversal, _logger as ILogger<NatTraversalManager>);
+                    _natManager = new NatTraversalManager(_settings.NatTraversal, _serviceProvider.GetService<ILogger<NatTraversalManager>>());
                     await _natManager.StartAsync(ct).ConfigureAwait(false);
                 }
                 catch (Exception ex)

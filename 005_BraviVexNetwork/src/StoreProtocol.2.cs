@@ -1,30 +1,6 @@
 namespace BraviVex.Network;
 
 /// <summary>
-/// Message types for Store-and-Forward protocol.
-/// </summary>
-public enum StoreProtocolMessageType
-{
-  /// <summary>Forward a message to recipient's store.</summary>
-  StoreRequest = 0x01,
-
-  /// <summary>Response to store request.</summary>
-  StoreResponse = 0x02,
-
-  /// <summary>Request messages from store.</summary>
-  FetchRequest = 0x03,
-
-  /// <summary>Response with messages.</summary>
-  FetchResponse = 0x04,
-
-  /// <summary>Acknowledge delivery.</summary>
-  Ack = 0x05,
-
-  /// <summary>Error response.</summary>
-  Error = 0x7F
-}
-
-/// <summary>
 ///   Envelope for direct Store-and-Forward protocol messages.
 /// </summary>
 public sealed record StoreProtocolEnvelope

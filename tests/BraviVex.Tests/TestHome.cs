@@ -28,3 +28,34 @@ internal static class Ports
         return port;
     }
 }
+
+/// <summary>A plain HTTP endpoint on 127.0.0.1 answering each GET with the text the handler gives.</summary>
+internal sealed class LocalHttp : IDisposable
+{
+    private readonly System.Net.HttpListener _listener = new();
+
+    public LocalHttp(Func<System.Net.HttpListenerRequest, string> answer)
+    {
+        Url = $"http://127.0.0.1:{Ports.Free()}/";
+        _listener.Prefixes.Add(Url);
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                try
+                {
+                    var context = await _listener.GetContextAsync();
+                    var bytes = System.Text.Encoding.UTF8.GetBytes(answer(context.Request));
+                    context.Response.OutputStream.Write(bytes);
+                    context.Response.Close();
+                }
+                catch (Exception) when (!_listener.IsListening) { }
+            }
+        });
+    }
+
+    public string Url { get; }
+
+    public void Dispose() => _listener.Close();
+}

@@ -289,12 +289,7 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
         }
     }
 
-    private static string ComputeSenderAddress(byte[] signingKey)
-    {
-        using var sha256 = System.Security.Cryptography.SHA256.Create();
-        var hash = sha256.ComputeHash(signingKey);
-        return "dm1" + Convert.ToHexString(hash[..20]).ToLowerInvariant();
-    }
+    private static string ComputeSenderAddress(byte[] signingKey) => new BraviVex.Identity.BraviVexAddress(signingKey).Address;
 
     private NetworkValidationResult ValidateTimestamp(Guid messageId, ParsedPayload parsed)
     {
