@@ -52,7 +52,7 @@ public sealed class BraviVexMailboxFilter : IMailboxFilter
         _localDomain = localDomain;
     }
 
-    public Task<bool> CanAcceptFromAsync(ISessionContext context, IMailbox from, int size, CancellationToken cancellationToken)
+    public Task<bool> CanAcceptFromAsync(ISessionContext context, SmtpServer.Mail.IMailbox from, int size, CancellationToken cancellationToken)
     {
         // Accept all senders at SMTP level
         return Task.FromResult(true);
@@ -62,7 +62,7 @@ public sealed class BraviVexMailboxFilter : IMailboxFilter
     /// Only the address format and the domain are checked here. Key lookup happens per message in
     /// BraviVexMessageStore.SaveAsync.
     /// </summary>
-    public Task<bool> CanDeliverToAsync(ISessionContext context, IMailbox to, IMailbox from, CancellationToken cancellationToken)
+    public Task<bool> CanDeliverToAsync(ISessionContext context, SmtpServer.Mail.IMailbox to, SmtpServer.Mail.IMailbox from, CancellationToken cancellationToken)
     {
         // Be lenient - only check format, let message store validate key
         // The message store will return a proper error if key not found

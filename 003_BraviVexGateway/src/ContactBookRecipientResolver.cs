@@ -72,10 +72,9 @@ public sealed class ContactBookRecipientResolver : IRecipientResolver
                 // ENS end at null.
                 if (BraviVexAddress.TryParse(local, out _))
                 {
-                    var parsed = BraviVexAddress.TryParse(address, out var parsedAddr) ? parsedAddr : null;
-                    // When the full address does not parse, an empty string is passed, so the
-                    // exact lookup runs but the network fallback below is skipped because parsed
-                    // is null.
+                    var parsed = BraviVexAddress.TryParse(local, out var parsedAddr) ? parsedAddr : null;
+                    // The local part is the address; the exact lookup runs first, then the
+                    // network fallback below.
                     var byExact = await _contactBook.GetContactByAddressAsync(parsed?.Address ?? "").ConfigureAwait(false);
                     if (byExact != null)
                     {
@@ -95,10 +94,10 @@ public sealed class ContactBookRecipientResolver : IRecipientResolver
                             // returning keys; any other length falls through to null.
                             if (identityRecord?.EncryptionPublicKey is { Length: 1184 })
                             {
-                                var attentionPricingData = await FetchAttentionPricingAsync(parsed.SigningPublicKey).ConfigureAwait(false);
+                                var attentionPricingData = await FetchAttentionPricingAsync(identityRecord.SigningPublicKey).ConfigureAwait(false);
                                 return new RecipientKeys
                                 {
-                                    SigningPublicKey = parsed.SigningPublicKey,
+                                    SigningPublicKey = identityRecord.SigningPublicKey,
                                     EncryptionPublicKey = identityRecord.EncryptionPublicKey,
                                     AttentionPricing = attentionPricingData
                                 };
@@ -139,14 +138,14 @@ public sealed class ContactBookRecipientResolver : IRecipientResolver
                 {
                     try
                     {
-                        var idKeyHash = IdentityRecord.ComputeKeyHash(addrParsed.SigningPublicKey);
+                        var idKeyHash = addrParsed.GetKeyHash();
                         var identityRecord = await _networkAdapter.FetchIdentityRecordAsync(idKeyHash).ConfigureAwait(false);
                         if (identityRecord?.EncryptionPublicKey is { Length: 1184 })
                         {
-                            var attentionPricingData = await FetchAttentionPricingAsync(addrParsed.SigningPublicKey).ConfigureAwait(false);
+                            var attentionPricingData = await FetchAttentionPricingAsync(identityRecord.SigningPublicKey).ConfigureAwait(false);
                             return new RecipientKeys
                             {
-                                SigningPublicKey = addrParsed.SigningPublicKey,
+                                SigningPublicKey = identityRecord.SigningPublicKey,
                                 EncryptionPublicKey = identityRecord.EncryptionPublicKey,
                                 AttentionPricing = attentionPricingData
                             };
@@ -200,14 +199,16 @@ public sealed class ContactBookRecipientResolver : IRecipientResolver
         if (!BraviVexAddress.TryParse(ensResult.BravivexAddress, out var parsed) || parsed == null)
             return null;
 
-        // Keys carried in the ENS record are preferred; the contact book is consulted only when
-        // the record has no 1184-byte encryption key.
-        if (ensResult.EncryptionPublicKey is { Length: 1184 } ekBytes)
+        // Keys carried in the ENS record are preferred, with the signing key from the identity
+        // record published for the address; the contact book is consulted when the ENS record has
+        // no 1184-byte encryption key or no identity record is found.
+        if (ensResult.EncryptionPublicKey is { Length: 1184 } ekBytes
+            && await TryFetchIdentityRecordAsync(parsed.GetKeyHash()).ConfigureAwait(false) is { } identityRecord)
         {
-            var attentionPricingData = await FetchAttentionPricingAsync(parsed.SigningPublicKey).ConfigureAwait(false);
+            var attentionPricingData = await FetchAttentionPricingAsync(identityRecord.SigningPublicKey).ConfigureAwait(false);
             return new RecipientKeys
             {
-                SigningPublicKey = parsed.SigningPublicKey,
+                SigningPublicKey = identityRecord.SigningPublicKey,
                 EncryptionPublicKey = ekBytes,
                 AttentionPricing = attentionPricingData
             };
@@ -288,6 +289,21 @@ public sealed class ContactBookRecipientResolver : IRecipientResolver
             EncryptionPublicKey = encKey,
             AttentionPricing = attentionPricingData
         };
+    }
+
+    private async Task<IdentityRecord?> TryFetchIdentityRecordAsync(byte[] keyHash)
+    {
+        if (_networkAdapter == null)
+            return null;
+
+        try
+        {
+            return await _networkAdapter.FetchIdentityRecordAsync(keyHash).ConfigureAwait(false);
+        }
+        catch
+        {
+            return null;
+        }
     }
 
     /// <summary>

@@ -140,27 +140,23 @@ public sealed class Pop3Server : IDisposable
         // Refresh mailbox to ensure we see any messages stored after startup
         _mailbox.Refresh();
 
-        // Implicit TLS (POP3S): Start TLS negotiation immediately
-        if (_securityMode == SecurityMode.Implicit)
+        using var session = new Pop3Session(client, _mailbox, _authenticator, _securityMode, _serverCertificate);
+
+        // Implicit TLS (POP3S): the session talks on the TLS stream from the first byte
+        if (_securityMode == SecurityMode.Tls)
         {
-            var stream = client.GetStream();
-            var sslStream = new SslStream(stream, leaveInnerStreamOpen: false);
-            
             try
             {
-                await sslStream.AuthenticateAsServerAsync(_serverCertificate!).ConfigureAwait(false);
+                await session.UpgradeToTlsAsync().ConfigureAwait(false);
                 _logger?.LogDebug("POP3 client established implicit TLS connection");
             }
             catch (Exception ex)
             {
                 _logger?.LogWarning(ex, "POP3 implicit TLS handshake failed");
-                await sslStream.DisposeAsync().ConfigureAwait(false);
-                client.Dispose();
                 return;
             }
         }
 
-        using var session = new Pop3Session(client, _mailbox, _authenticator, _securityMode, _serverCertificate);
         try
         {
             await session.SendResponseAsync("+OK BraviVex POP3 server ready").ConfigureAwait(false);
@@ -501,7 +497,7 @@ public sealed class Pop3Server : IDisposable
             "UIDL"
         };
 
-        if (_securityMode == SecurityMode.STARTTLS)
+        if (_securityMode == SecurityMode.StartTls)
         {
             capabilities.Add("STLS");
         }
@@ -514,7 +510,7 @@ public sealed class Pop3Server : IDisposable
     {
         Console.WriteLine("[POP3] STLS by " + (session.Username ?? "<unknown>"));
         
-        if (_securityMode != SecurityMode.STARTTLS)
+        if (_securityMode != SecurityMode.StartTls)
         {
             await session.SendResponseAsync("-ERR STLS not available").ConfigureAwait(false);
             return false;

@@ -74,7 +74,7 @@ public sealed class SmtpGatewayServer : IDisposable
                         }
                         // In Tls mode the connection is encrypted from the first byte instead of
                         // after STARTTLS.
-                        builder.IsSecure();
+                        builder.IsSecure(true);
                         builder.Certificate(certificate);
                         break;
                 }

@@ -379,11 +379,12 @@ public sealed class StorageBackedMailbox : IMailbox
             };
         }
 
-        // Write to stream and return as string
+        // Prepared for 7-bit transport, the text is pure ASCII: POP3 writes it as ASCII and IMAP
+        // sizes and literals count its characters as bytes.
+        mimeMessage.Prepare(EncodingConstraint.SevenBit);
         using var stream = new MemoryStream();
         mimeMessage.WriteTo(stream);
-        // Decoding as UTF-8 keeps any 8-bit text that MimeKit writes.
-        return System.Text.Encoding.UTF8.GetString(stream.ToArray());
+        return System.Text.Encoding.ASCII.GetString(stream.ToArray());
     }
 
     /// <summary>

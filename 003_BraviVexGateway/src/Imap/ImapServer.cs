@@ -50,9 +50,9 @@ public sealed class ImapServer : IDisposable
     /// <param name="port">The port to listen on.</param>
     /// <param name="listenAddress">The IP address to bind to.</param>
     /// <param name="logger">Optional logger.</param>
-    /// <param name="securityMode">TLS security mode (None=plaintext, StartTls=upgrade, TlsOnly=implicit TLS).</param>
+    /// <param name="securityMode">TLS security mode (None=plaintext, StartTls=upgrade, Tls=implicit TLS).</param>
     /// <param name="requireAuth">If false, disables authentication requirement (INSECURE - for testing only).</param>
-    /// <param name="serverCertificate">Certificate for TLS (required if securityMode is StartTls or TlsOnly).</param>
+    /// <param name="serverCertificate">Certificate for TLS (required if securityMode is StartTls or Tls).</param>
     public ImapServer(
         IMailbox mailbox,
         Func<string, string, bool> authenticator,
@@ -72,7 +72,7 @@ public sealed class ImapServer : IDisposable
         _securityMode = securityMode;
         _serverCertificate = serverCertificate;
 
-        // Both StartTls and TlsOnly need a certificate, so missing one fails at construction
+        // Both StartTls and Tls need a certificate, so missing one fails at construction
         // instead of at the first handshake.
         if (securityMode != SecurityMode.None && serverCertificate == null)
         {
@@ -174,35 +174,27 @@ public sealed class ImapServer : IDisposable
         // Refresh mailbox at start of session for fresh data
         _mailbox.Refresh();
 
-        // Implicit TLS: Wrap connection in SSL immediately
-        if (_securityMode == SecurityMode.TlsOnly)
-        {
-            var networkStream = client.GetStream();
-            // With leaveInnerStreamOpen false, disposing the SslStream also closes the network
-            // stream.
-            var sslStream = new SslStream(networkStream, leaveInnerStreamOpen: false);
+        // Disposed on every exit from this method, including the loop breaks and the caught
+        // exceptions.
+        using var session = new ImapSession(client, _mailbox, _authenticator, _logger, _securityMode, _serverCertificate);
 
+        // Implicit TLS: the session talks on the TLS stream from the first byte
+        if (_securityMode == SecurityMode.Tls)
+        {
             try
             {
                 // No cancellation token is passed, so stopping the server does not interrupt a
                 // handshake already in progress.
-                await sslStream.AuthenticateAsServerAsync(_serverCertificate!).ConfigureAwait(false);
+                await session.UpgradeToTlsAsync().ConfigureAwait(false);
                 _logger?.LogDebug("IMAP client established implicit TLS connection");
             }
             catch (Exception ex)
             {
                 _logger?.LogWarning(ex, "IMAP implicit TLS handshake failed");
-                // On a failed handshake both the stream and the client are released, and no
-                // session is created.
-                await sslStream.DisposeAsync().ConfigureAwait(false);
-                client.Dispose();
+                // On a failed handshake the session, and with it the client, is released.
                 return;
             }
         }
-
-        // Disposed on every exit from this method, including the loop breaks and the caught
-        // exceptions.
-        using var session = new ImapSession(client, _mailbox, _authenticator, _logger, _securityMode, _serverCertificate);
 
         try
         {
@@ -433,15 +425,17 @@ public sealed class ImapServer : IDisposable
 
         await session.SendUntaggedResponseAsync($"{messages.Count} EXISTS").ConfigureAwait(false);
         await session.SendUntaggedResponseAsync("0 RECENT").ConfigureAwait(false);
-        // UIDVALIDITY is always 1. UIDNEXT is the message count plus one, so 5 messages give
-        // UIDNEXT 6.
+        // UIDVALIDITY is always 1. UIDNEXT is one above the highest UID, so UIDs 3 and 9 give
+        // UIDNEXT 10.
         await session.SendUntaggedResponseAsync("OK [UIDVALIDITY 1] UIDs valid").ConfigureAwait(false);
-        await session.SendUntaggedResponseAsync($"OK [UIDNEXT {messages.Count + 1}] Predicted next UID").ConfigureAwait(false);
+        await session.SendUntaggedResponseAsync($"OK [UIDNEXT {NextUid(messages)}] Predicted next UID").ConfigureAwait(false);
         await session.SendUntaggedResponseAsync("FLAGS (\\Answered \\Flagged \\Deleted \\Seen \\Draft)").ConfigureAwait(false);
         await session.SendOkResponseAsync("[READ-WRITE] SELECT completed").ConfigureAwait(false);
 
         return false;
     }
+
+    private static int NextUid(IReadOnlyList<MailboxMessage> messages) => (messages.Count > 0 ? messages.Max(m => m.Uid) : 0) + 1;
 
     private async Task<bool> HandleExamineAsync(ImapSession session, string[] arguments)
     {
@@ -472,7 +466,7 @@ public sealed class ImapServer : IDisposable
         await session.SendUntaggedResponseAsync($"{messages.Count} EXISTS").ConfigureAwait(false);
         await session.SendUntaggedResponseAsync("0 RECENT").ConfigureAwait(false);
         await session.SendUntaggedResponseAsync("OK [UIDVALIDITY 1] UIDs valid").ConfigureAwait(false);
-        await session.SendUntaggedResponseAsync($"OK [UIDNEXT {messages.Count + 1}] Predicted next UID").ConfigureAwait(false);
+        await session.SendUntaggedResponseAsync($"OK [UIDNEXT {NextUid(messages)}] Predicted next UID").ConfigureAwait(false);
         await session.SendUntaggedResponseAsync("FLAGS (\\Answered \\Flagged \\Deleted \\Seen \\Draft)").ConfigureAwait(false);
         await session.SendOkResponseAsync("[READ-ONLY] EXAMINE completed").ConfigureAwait(false);
 
@@ -882,7 +876,7 @@ public sealed class ImapServer : IDisposable
         return $"\"{escaped}\"";
     }
 
-    private async Task<bool> HandleStoreAsync(ImapSession session, string[] arguments)
+    private async Task<bool> HandleStoreAsync(ImapSession session, string[] arguments, bool useUid = false)
     {
         if (session.State != ImapState.Selected)
         {
@@ -913,8 +907,11 @@ public sealed class ImapServer : IDisposable
 
         var messages = session.Mailbox.GetAllMessages();
 
-        // Parse sequence numbers from sequence set
-        var sequenceNumbers = ImapParser.ParseSequenceSet(sequenceSet, messages.Count);
+        // Parse sequence numbers from sequence set; UID STORE names UIDs, as UID FETCH does
+        var sequenceNumbers = useUid
+            ? ImapParser.ParseSequenceSet(sequenceSet, NextUid(messages) - 1)
+                .Select(uid => messages.FirstOrDefault(m => m.Uid == uid)?.Number ?? 0).Where(n => n > 0).ToList()
+            : ImapParser.ParseSequenceSet(sequenceSet, messages.Count);
 
         foreach (var seqNum in sequenceNumbers)
         {
@@ -968,7 +965,8 @@ public sealed class ImapServer : IDisposable
             if (updatedMessage != null)
             {
                 // Send FETCH response with new flags
-                await session.SendUntaggedResponseAsync($"{seqNum} FETCH (FLAGS ({BuildFlagsString(updatedMessage)}))").ConfigureAwait(false);
+                var uidItem = useUid ? $" UID {updatedMessage.Uid}" : "";
+                await session.SendUntaggedResponseAsync($"{seqNum} FETCH (FLAGS ({BuildFlagsString(updatedMessage)}){uidItem})").ConfigureAwait(false);
             }
         }
 
@@ -1172,7 +1170,7 @@ public sealed class ImapServer : IDisposable
         {
             "FETCH" => await HandleFetchAsync(session, uidArgs, true).ConfigureAwait(false),
             "SEARCH" => await HandleSearchAsync(session, uidArgs, true).ConfigureAwait(false),
-            "STORE" => await HandleStoreAsync(session, uidArgs).ConfigureAwait(false),
+            "STORE" => await HandleStoreAsync(session, uidArgs, true).ConfigureAwait(false),
             "COPY" => await HandleCopyAsync(session, uidArgs).ConfigureAwait(false),
             _ => await HandleUnknownAsync(session, $"UID {uidCommand}").ConfigureAwait(false)
         };
