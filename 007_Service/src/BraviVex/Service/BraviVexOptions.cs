@@ -155,19 +155,22 @@ namespace BraviVex.Service
         }
         
         // Security Mode
-        public SecurityMode SmtpSecurityMode { get; set; } = SecurityMode.Authenticated;
-        public SecurityMode Pop3SecurityMode { get; set; } = SecurityMode.Authenticated;
-        public SecurityMode ImapSecurityMode { get; set; } = SecurityMode.Authenticated;
+        public SecurityMode SmtpSecurityMode { get; set; } = SecurityMode.None;
+        public SecurityMode Pop3SecurityMode { get; set; } = SecurityMode.None;
+        public SecurityMode ImapSecurityMode { get; set; } = SecurityMode.None;
         
         // Domain
         public string LocalDomain { get; set; } = "bravivex.local";
+
+        // ENS: Ethereum JSON-RPC endpoint for resolving *.eth recipients (unset = no ENS)
+        public string? EnsRpcUrl { get; set; }
         
         // Paths - WINDOWS COMPATIBLE
         public string DatabasePath { get; set; } = "~/.bravivex/messages.db";
         
         // Paths - WINDOWS COMPATIBLE
         public string ContactsDbPath { get; set; } = "~/.bravivex/contacts.db";
-        public string KeystorePath { get; set; } = "~/.bravivex/keystore.json";
+        public string KeystorePath { get; set; } = "~/.bravivex/service-identity.key";
         public string LogDirectory { get; set; } = "~/.bravivex/logs";
         
         // PoW Settings

@@ -280,7 +280,7 @@ public sealed class IpcServiceHandler : IDisposable
                 var archiveRecord = new BraviVex.Core.IdentityArchiveRecord
                 {
                     Timestamp = DateTime.UtcNow,
-                    Operation = BraviVex.Core.ArchiveOperationType.Modified,
+                    Operation = BraviVex.Core.ArchiveOperationType.ServiceIdentityModified,
                     Version = typeof(IpcServiceHandler).Assembly.GetName().Version?.ToString() ?? "unknown",
                     IdentityAddress = _getAddress(),
                     KeystorePath = keystorePath,
