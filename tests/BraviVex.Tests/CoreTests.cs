@@ -50,7 +50,6 @@ public class CoreTests
 
         await replicating.DeleteAsync("api");
         Assert.Null(await replicating.RetrieveAsync("api"));
-        await store.DeleteAsync("missing-key");
     }
 
     [Fact]

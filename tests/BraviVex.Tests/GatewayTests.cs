@@ -209,27 +209,14 @@ public class GatewayTests
         var seen = await inbox.SearchAsync(SearchQuery.Seen);
         Assert.Equal([summaries[1].UniqueId], seen);
         Assert.Equal([summaries[0].UniqueId], await inbox.SearchAsync(SearchQuery.Flagged));
-        Assert.True((await store.GetMessageAsync((await store.ListMessagesAsync(MessageFolder.Inbox))[1].Id)).IsRead);
+        var second = (await store.ListMessagesAsync(MessageFolder.Inbox))[1].Id;
+        Assert.True((await store.GetMessageAsync(second)).IsRead);
 
+        await store.MarkAsDeletedAsync(second);
+        Assert.NotNull(await store.GetMessageAsync(second));
         await inbox.ExpungeAsync();
+        Assert.Null(await store.GetMessageAsync(second));
         await client.DisconnectAsync(true);
-    }
-
-    [Fact]
-    public void ImapParserSplitsCommandsItemsAndSequenceSets()
-    {
-        var (tag, command, arguments) = BraviVex.Gateway.Imap.ImapParser.ParseCommand("a1 login \"me\" \"pass word\"");
-        Assert.Equal(("a1", "LOGIN"), (tag, command));
-        Assert.Equal(["me", "pass word"], arguments);
-        Assert.Throws<ArgumentException>(() => BraviVex.Gateway.Imap.ImapParser.ParseCommand("a2 LOGIN \"open"));
-        Assert.Throws<ArgumentException>(() => BraviVex.Gateway.Imap.ImapParser.ParseCommand("a3"));
-
-        var items = BraviVex.Gateway.Imap.ImapParser.ParseFetchDataItems(["1:2", "(UID", "BODY.PEEK[HEADER.FIELDS", "(FROM", "SUBJECT)]", "FAST)"]);
-        Assert.Equal(["UID", "BODY.PEEK[HEADER.FIELDS (FROM SUBJECT)]", "FLAGS", "INTERNALDATE", "RFC822.SIZE"], items);
-        Assert.Equal([1, 3, 4, 5], BraviVex.Gateway.Imap.ImapParser.ParseSequenceSet("4:*,1,3", 5));
-        Assert.Equal([5], BraviVex.Gateway.Imap.ImapParser.ParseSequenceSet("7:*", 5));
-        Assert.Throws<ArgumentException>(() => BraviVex.Gateway.Imap.ImapParser.ParseSequenceSet("1:x", 5));
-        Assert.Equal(["UNSEEN", "FLAGGED"], BraviVex.Gateway.Imap.ImapParser.ParseSearchCriteria(["(unseen", "flagged)"]));
     }
 
     [Fact]

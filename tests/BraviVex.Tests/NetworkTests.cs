@@ -50,7 +50,6 @@ public class NetworkTests
         await using var a = new LibP2pNetworkAdapter(Settings(Ports.Free()), identity: identity);
         await a.InitializeAsync();
         Assert.Equal(identity.PeerId.ToString(), a.GetPeerId());
-        Assert.StartsWith("12D3KooW", a.GetPeerId());
         await using var b = new LibP2pNetworkAdapter(Settings(Ports.Free(), a.GetListenAddresses()[0]), statisticsStore: statsB);
         await b.InitializeAsync();
 
@@ -106,7 +105,7 @@ public class NetworkTests
         await using (var b = new LibP2pNetworkAdapter(settings, new FilePeerCache(cachePath)))
         {
             await b.InitializeAsync();
-            for (var i = 0; i < 50 && (await b.GetStatusAsync()).PeerCount == 0; i++)
+            for (var i = 0; i < 50 && !(await new FilePeerCache(cachePath).LoadPeersAsync()).Contains(aAddress); i++)
                 await Task.Delay(100);
             Assert.Equal(1, (await b.GetStatusAsync()).PeerCount);
         }

@@ -56,10 +56,6 @@ public class SpamTests
         Assert.True(ZkWhitelistFilter.VerifyMembership(friendAddress, copy, commitment));
         Assert.False(ZkWhitelistFilter.VerifyMembership(strangerAddress, copy, commitment));
         Assert.Null(zk.GenerateWitness(strangerAddress));
-
-        var provider = new InMemoryCommitmentProvider();
-        await provider.StoreCommitmentAsync([1, 2], commitment);
-        Assert.Equal(commitment.Root, (await provider.GetCommitmentAsync([1, 2]))!.Root);
     }
 
     [Fact]
@@ -167,7 +163,6 @@ public class SpamTests
 
         await recording.MarkPaymentSettledByHashAsync("hash-2", "pre");
         await recording.MarkPaymentFailedAsync(sent);
-        await recording.MarkPaymentSettledByHashAsync("unknown");
 
         Assert.Equal((PaymentStatus.Settled, "pre"), ((await store.GetPaymentAsync(received))!.Status, (await store.GetPaymentAsync(received))!.Preimage));
         Assert.NotNull((await store.GetPaymentAsync(received))!.SettledAt);

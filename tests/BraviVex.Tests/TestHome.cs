@@ -1,18 +1,34 @@
 // Tests share process-wide HOME and TMPDIR, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: BraviVex.Tests.RemoveTestHomes]
 
 namespace BraviVex.Tests;
 
 /// <summary>Points HOME and TMPDIR at a fresh short folder, as every run of the service needs.</summary>
 internal static class TestHome
 {
+    internal static readonly List<string> Made = [];
+
     public static string Create()
     {
         var home = Path.Combine("/tmp", "bvt-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(Path.Combine(home, ".bravivex"));
+        Made.Add(home);
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("TMPDIR", home);
         return home;
+    }
+}
+
+/// <summary>Removes the folders TestHome made once each test ends.</summary>
+[AttributeUsage(AttributeTargets.Assembly)]
+internal sealed class RemoveTestHomesAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+{
+    public override void After(System.Reflection.MethodInfo methodUnderTest)
+    {
+        foreach (var home in TestHome.Made)
+            Directory.Delete(home, recursive: true);
+        TestHome.Made.Clear();
     }
 }
 
