@@ -26,8 +26,7 @@ public static class MessageConverter
         sb.AppendLine($"From: {EnsureLocalDomain(senderAddress)}");
         sb.AppendLine($"To: {EnsureLocalDomain(recipientAddress)}");
         sb.AppendLine($"Subject: {EncodeHeaderValue(message.Subject)}");
-        // The zzz format writes an offset with a colon, such as "+00:00".
-        sb.AppendLine($"Date: {message.Timestamp:ddd, dd MMM yyyy HH:mm:ss zzz}");
+        sb.AppendLine($"Date: {MimeKit.Utils.DateUtils.FormatDate(message.Timestamp)}");
         sb.AppendLine($"Message-ID: <{message.Id}@bravivex.local>");
         
         // Include sender public key for authenticity verification
@@ -84,7 +83,7 @@ public static class MessageConverter
         sb.AppendLine($"From: {EnsureLocalDomain(from)}");
         sb.AppendLine($"To: {EnsureLocalDomain(to)}");
         sb.AppendLine($"Subject: {EncodeHeaderValue(subject)}");
-        sb.AppendLine($"Date: {timestamp:ddd, dd MMM yyyy HH:mm:ss zzz}");
+        sb.AppendLine($"Date: {MimeKit.Utils.DateUtils.FormatDate(timestamp)}");
         sb.AppendLine($"Message-ID: <{messageId}@bravivex.local>");
         sb.AppendLine("MIME-Version: 1.0");
         sb.AppendLine("Content-Type: text/plain; charset=utf-8");

@@ -37,7 +37,7 @@ public sealed class Pop3Server : IDisposable
     /// <param name="logger">Optional logger.</param>
     /// <param name="securityMode">Security mode for TLS support (default None).</param>
     /// <param name="requireAuth">If false, a warning is logged that authentication is not required.</param>
-    /// <param name="serverCertificate">Server certificate for TLS connections (required for Implicit or STARTTLS modes).</param>
+    /// <param name="serverCertificate">Server certificate for TLS connections (required for Tls or StartTls modes).</param>
     public Pop3Server(
         IMailbox mailbox,
         Func<string, string, bool> authenticator,

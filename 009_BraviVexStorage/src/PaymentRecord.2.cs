@@ -1,7 +1,5 @@
 namespace BraviVex.Storage;
 
-using System.Text.Json;
-
 /// <summary>
 /// Represents a Lightning payment.
 /// </summary>

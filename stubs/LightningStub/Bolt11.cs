@@ -1,15 +1,12 @@
 // Part of the Lightning stand-in (see LightningStub.cs): writes BOLT11 invoices with the payment
-// hash (p), payment secret (s) and description hash (h) fields, signed with the node key.
-using System.Security.Cryptography;
-using System.Text;
-using NBitcoin;
+// hash (p), payment secret (s) and description hash (h) fields; no node signature, which
+// nothing here checks.
 
 namespace LightningStub;
 
 public static class Bolt11
 {
     private const string Charset = "qpzry9x8gf2tvdw0s3jn54khce6mua7l";
-    private static readonly Key NodeKey = new();
 
     public static string Encode(long amountMsats, byte[] paymentHash, byte[] paymentSecret, byte[] descriptionHash)
     {
@@ -21,10 +18,6 @@ public static class Bolt11
         AddField(data, 'p', paymentHash);
         AddField(data, 's', paymentSecret);
         AddField(data, 'h', descriptionHash);
-
-        var signed = Encoding.UTF8.GetBytes(hrp).Concat(ConvertBits(data, 5, 8)).ToArray();
-        var signature = NodeKey.SignCompact(new uint256(SHA256.HashData(signed)));
-        data.AddRange(ConvertBits(signature.Signature.Append((byte)signature.RecoveryId), 8, 5));
 
         var checksum = Checksum(hrp, data);
         return hrp + "1" + new string(data.Concat(checksum).Select(v => Charset[v]).ToArray());

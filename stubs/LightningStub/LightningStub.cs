@@ -95,6 +95,8 @@ public sealed class LightningServer : IAsyncDisposable
 
     public Task StartAsync() => _app.StartAsync();
 
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     /// <summary>The preimage of an invoice this server issued, as the payer's wallet learns it on paying.</summary>
     public byte[]? PreimageFor(byte[] paymentHash) => _preimagesByHash.GetValueOrDefault(Convert.ToHexString(paymentHash).ToLowerInvariant());
 

@@ -5,4 +5,4 @@ using LightningStub;
 await using var server = new LightningServer(int.Parse(args[0]), args[3..], args[1], args[2]);
 await server.StartAsync();
 Console.WriteLine($"Lightning stand-in on https://localhost:{server.Port} (users: {string.Join(", ", args[3..])})");
-await Task.Delay(Timeout.Infinite);
+await server.WaitForShutdownAsync();

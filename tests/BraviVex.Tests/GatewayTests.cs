@@ -177,8 +177,10 @@ public class GatewayTests
     [Fact]
     public async Task ImapSelectsFetchesStoresSearchesAndExpunges()
     {
+        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
+        var received = new DateTimeOffset(2026, 12, 7, 10, 30, 0, TimeSpan.FromHours(1));
         var gone = Stored("Gone", "removed before the session, so UIDs and sequence numbers differ");
-        await using var store = await InboxAsync(gone, Stored("Première", "Crème brûlée"), Stored("Second", "plain",
+        await using var store = await InboxAsync(gone, Stored("Première", "Crème brûlée") with { ReceivedAt = received }, Stored("Second", "plain",
             new StoredAttachment { Filename = "a.txt", ContentType = "text/plain", Data = "xyz"u8.ToArray() }));
         await store.PermanentDeleteAsync(gone.Id);
         var port = Ports.Free();
@@ -194,8 +196,8 @@ public class GatewayTests
         var inbox = client.Inbox;
         await inbox.OpenAsync(FolderAccess.ReadWrite);
         Assert.Equal(2, inbox.Count);
-        var summaries = await inbox.FetchAsync(0, -1, MessageSummaryItems.UniqueId | MessageSummaryItems.Flags | MessageSummaryItems.Envelope);
-        Assert.Equal("Première", summaries[0].Envelope.Subject);
+        var summaries = await inbox.FetchAsync(0, -1, MessageSummaryItems.UniqueId | MessageSummaryItems.Flags | MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate);
+        Assert.Equal(("Première", received, received), (summaries[0].Envelope.Subject, summaries[0].Envelope.Date, summaries[0].InternalDate));
         Assert.True(inbox.UidNext!.Value.Id > summaries.Max(s => s.UniqueId.Id));
 
         var first = await inbox.GetMessageAsync(summaries[0].UniqueId);
@@ -260,8 +262,11 @@ public class GatewayTests
     [Fact]
     public void MessageConverterWritesSafeHeadersThatMimeKitReads()
     {
+        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
+        var sent = new DateTimeOffset(2026, 12, 7, 10, 30, 0, TimeSpan.FromHours(1));
         var message = new PlaintextMessage
         {
+            Timestamp = sent,
             Subject = "Größe\r\nBcc: evil@example.com",
             Body = "Text ✓",
             Headers = new() { ["Reply-To\r\nX-Evil"] = "a\r\nb" }
@@ -275,7 +280,7 @@ public class GatewayTests
         Assert.Equal("dml1sender@bravivex.local", parsed.From.Mailboxes.Single().Address);
         Assert.Equal("AQID", parsed.Headers["X-BraviVex-Sender-Key"]);
         Assert.DoesNotContain(parsed.Headers, h => h.Field.Contains("Evil") && !h.Field.StartsWith("X-BraviVex-"));
-        Assert.Equal("Text ✓", parsed.TextBody);
-        Assert.Contains("dml1a", MessageConverter.CreateRfc2822("dml1a", "dml1b", "s", "b", DateTimeOffset.UtcNow, Guid.NewGuid()));
+        Assert.Equal(("Text ✓", sent), (parsed.TextBody, parsed.Date));
+        Assert.Contains("Date: Mon, 07 Dec 2026 10:30:00 +0100", MessageConverter.CreateRfc2822("dml1a", "dml1b", "s", "b", sent, Guid.NewGuid()));
     }
 }

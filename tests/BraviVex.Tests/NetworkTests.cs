@@ -201,7 +201,8 @@ public class NetworkTests
         var commitment = tree.CreateCommitment(recipient.SigningPublicKey);
         var (lowPow, _) = await PayloadPartsAsync(message, 4);
         var withZk = NetworkPayloadParser.CreatePayloadV2(lowPow, messageJson, tree.GenerateWitness(Encoding.UTF8.GetBytes(senderAddress)), commitment);
-        Assert.True((await validator.ValidateAsync(Wrap(withZk))).IsValid);
+        var zkResult = await validator.ValidateAsync(Wrap(withZk));
+        Assert.Equal((true, true), (zkResult.IsValid, zkResult.HasValidZkProof));
         var wrongZk = NetworkPayloadParser.CreatePayloadV2(lowPow, messageJson, tree.GenerateWitness(Encoding.UTF8.GetBytes("dml1someoneelse")), commitment);
         Assert.Equal(NetworkRejectionReason.InsufficientPoW, (await validator.ValidateAsync(Wrap(wrongZk))).RejectionReason);
 
@@ -209,7 +210,8 @@ public class NetworkTests
         var proof = new PaymentProof { PaymentHash = SHA256.HashData(preimage), Preimage = preimage, AmountSats = 100, Invoice = "lnbc1u1..." };
         var (tinyPow, _) = await PayloadPartsAsync(message, 1);
         var paid = NetworkPayloadParser.CreatePayloadV3(tinyPow, messageJson, payment: proof);
-        Assert.True((await validator.ValidateAsync(Wrap(paid))).IsValid);
+        var paidResult = await validator.ValidateAsync(Wrap(paid));
+        Assert.Equal((true, true, 100UL), (paidResult.IsValid, paidResult.HasValidPayment, paidResult.VerifiedPaymentSats));
         var parsed = NetworkPayloadParser.TryParse(paid)!;
         Assert.Equal(proof.PaymentHash, parsed.Payment!.PaymentHash);
         Assert.True(NetworkPayloadParser.TryParse(NetworkPayloadParser.CreatePayloadV3(tinyPow, messageJson, tree.GenerateWitness(Encoding.UTF8.GetBytes(senderAddress)), commitment, proof))!.HasZkProof);

@@ -89,11 +89,14 @@ public class SpamTests
         Assert.Equal(1.0, ok.ReductionFactor);
         Assert.False((await verifier.VerifyAsync(copy, recipient)).IsValid); // used once
 
-        var fresh = proof with { PaymentHash = SHA256.HashData(preimage.Reverse().ToArray()), Preimage = null };
+        var other = RandomNumberGenerator.GetBytes(32);
+        var fresh = proof with { PaymentHash = SHA256.HashData(other), Preimage = other };
         Assert.False((await verifier.VerifyAsync(fresh with { AmountSats = 50 }, recipient)).IsValid);
         Assert.False((await verifier.VerifyAsync(fresh with { Timestamp = DateTimeOffset.UtcNow.AddDays(-2) }, recipient)).IsValid);
         Assert.False((await verifier.VerifyAsync(fresh with { Preimage = RandomNumberGenerator.GetBytes(32) }, recipient)).IsValid);
+        Assert.False((await verifier.VerifyAsync(fresh with { Preimage = null }, recipient)).IsValid);
         Assert.False((await verifier.VerifyAsync(fresh, [9])).IsValid); // no pricing
+        Assert.True((await verifier.VerifyAsync(fresh, recipient)).IsValid); // rejections did not use it up
         Assert.ThrowsAny<Exception>(() => PaymentProof.Deserialize(proof.Serialize()[..20]));
     }
 

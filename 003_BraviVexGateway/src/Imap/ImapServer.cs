@@ -793,7 +793,7 @@ public sealed class ImapServer : IDisposable
     private static string FormatInternalDate(DateTimeOffset date)
     {
         // Invariant culture keeps month abbreviations in English whatever the host culture.
-        return date.ToString("dd-MMM-yyyy HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
+        return date.ToString("dd-MMM-yyyy HH:mm:ss ", System.Globalization.CultureInfo.InvariantCulture) + date.ToString("zzz").Replace(":", "");
     }
 
     private static string BuildEnvelope(MailboxMessage message)
@@ -808,7 +808,7 @@ public sealed class ImapServer : IDisposable
             // message still yields a FETCH reply with an all-NIL envelope.
             var mimeMessage = MimeKit.MimeMessage.Load(stream);
 
-            var date = mimeMessage.Date.ToString("ddd, dd MMM yyyy HH:mm:ss zzz");
+            var date = MimeKit.Utils.DateUtils.FormatDate(mimeMessage.Date);
             var subject = QuoteOrNil(mimeMessage.Subject);
 
             // Format from address list

@@ -114,7 +114,7 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
             "Message {Id} passed network validation (PoW difficulty: {Difficulty})",
             message.Id, parsed.Pow.Difficulty);
 
-        return NetworkValidationResult.Success(parsed.Pow.Difficulty);
+        return powResult;
     }
 
     private async Task<NetworkValidationResult> ValidateProofOfWorkAsync(Guid messageId, ParsedPayload parsed)

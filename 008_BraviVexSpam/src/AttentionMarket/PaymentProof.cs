@@ -4,7 +4,7 @@ namespace BraviVex.Spam.AttentionMarket;
 
 /// <summary>
 /// Proof that a sender paid a recipient's attention price: the paid invoice, its payment hash and
-/// amount, and optionally the preimage that settles it.
+/// amount, and the preimage that settles it.
 /// </summary>
 public sealed record PaymentProof
 {
@@ -18,7 +18,7 @@ public sealed record PaymentProof
     /// <summary>The BOLT11 invoice that was paid.</summary>
     public string Invoice { get; init; } = "";
 
-    /// <summary>The payment preimage (32 bytes), when the payer has it.</summary>
+    /// <summary>The payment preimage (32 bytes); a proof without it is not valid.</summary>
     public byte[]? Preimage { get; init; }
 
     /// <summary>When the payment was made.</summary>
@@ -26,7 +26,7 @@ public sealed record PaymentProof
 
     /// <summary>
     /// Checks the structure, the payment hash when one is expected, the minimum amount, the age,
-    /// and that a given preimage hashes to PaymentHash.
+    /// and that the preimage hashes to PaymentHash.
     /// </summary>
     public PaymentVerificationResult Validate(byte[]? expectedPaymentHash, ulong minimumSats, TimeSpan maxAge)
     {
@@ -40,7 +40,7 @@ public sealed record PaymentProof
             return PaymentVerificationResult.Failure($"Payment of {AmountSats} sats is below the minimum of {minimumSats} sats");
         if (DateTimeOffset.UtcNow - Timestamp > maxAge)
             return PaymentVerificationResult.Failure("Payment proof is too old");
-        if (Preimage != null && !CryptographicOperations.FixedTimeEquals(SHA256.HashData(Preimage), PaymentHash))
+        if (Preimage == null || !CryptographicOperations.FixedTimeEquals(SHA256.HashData(Preimage), PaymentHash))
             return PaymentVerificationResult.Failure("Preimage does not match the payment hash");
 
         return new PaymentVerificationResult { IsValid = true, VerifiedAmountSats = AmountSats };
