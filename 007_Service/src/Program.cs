@@ -212,6 +212,8 @@ try
 
         var peerCachePath = builder.Configuration["BraviVex:PeerCachePath"];
         settings.PeerCachePath = peerCachePath;
+        settings.LibP2pIdentityPath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".bravivex", "libp2p-identity.key");
         if (int.TryParse(builder.Configuration["BraviVex:BootstrapTimeoutSeconds"], out var timeoutSeconds))
             settings.BootstrapTimeoutSeconds = timeoutSeconds;
         if (int.TryParse(builder.Configuration["BraviVex:TargetPeerCount"], out var targetPeerCount) && targetPeerCount > 0)

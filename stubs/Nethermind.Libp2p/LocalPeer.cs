@@ -26,6 +26,15 @@ internal sealed class PeerFactory : IPeerFactory, IDisposable
 {
     private readonly List<LocalPeer> _peers = new();
 
+    /// <summary>The local peer made last.</summary>
+    internal LocalPeer Latest
+    {
+        get
+        {
+            lock (_peers) return _peers[^1];
+        }
+    }
+
     public ILocalPeer Create(Identity identity)
     {
         var peer = new LocalPeer(identity);
@@ -47,6 +56,9 @@ internal sealed class LocalPeer(Identity identity) : ILocalPeer, IDisposable
 
     public Identity Identity { get; } = identity;
 
+    /// <summary>The addresses listened on, with the port each listener bound.</summary>
+    internal List<string> BoundAddresses { get; } = new();
+
     /// <summary>Raised for every frame a connected peer sends.</summary>
     public event Action<Connection, byte[]>? FrameReceived;
 
@@ -57,6 +69,8 @@ internal sealed class LocalPeer(Identity identity) : ILocalPeer, IDisposable
             var listener = new TcpListener(IPAddress.Parse(address.Host), address.Port);
             listener.Start();
             _listeners.Add(listener);
+            var bound = (IPEndPoint)listener.LocalEndpoint;
+            BoundAddresses.Add($"/{(bound.AddressFamily == AddressFamily.InterNetworkV6 ? "ip6" : "ip4")}/{address.Host}/tcp/{bound.Port}");
             _ = AcceptLoopAsync(listener);
         }
         return Task.CompletedTask;

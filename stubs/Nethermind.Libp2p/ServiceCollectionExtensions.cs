@@ -1,7 +1,7 @@
 // Stand-in for Nethermind.Libp2p (not served here): the DI registration LibP2pNetworkAdapter uses.
-// mDNS discovery is left out: MDnsDiscoveryProtocol is never registered, so GetService finds none.
 using Microsoft.Extensions.DependencyInjection;
 using Nethermind.Libp2p.Core;
+using Nethermind.Libp2p.Protocols;
 using Nethermind.Libp2p.Protocols.Pubsub;
 
 namespace Nethermind.Libp2p
@@ -19,6 +19,7 @@ namespace Nethermind.Libp2p
             factorySetup?.Invoke(new Builder());
             services.AddSingleton<IPeerFactory, PeerFactory>();
             services.AddSingleton<PubsubRouter>();
+            services.AddSingleton<MDnsDiscoveryProtocol>();
             return services;
         }
 
@@ -26,20 +27,5 @@ namespace Nethermind.Libp2p
         {
             public ILibp2pPeerFactoryBuilder WithPubsub() => this;
         }
-    }
-}
-
-namespace Nethermind.Libp2p.Protocols
-{
-    using Multiformats.Address;
-
-    public sealed class MDnsDiscoveryProtocol
-    {
-        private MDnsDiscoveryProtocol()
-        {
-        }
-
-        public Task StartDiscoveryAsync(Multiaddress[] localAddresses, CancellationToken token = default) =>
-            throw new NotSupportedException("mDNS discovery is not part of this stand-in");
     }
 }

@@ -71,6 +71,31 @@ public class NetworkTests
     }
 
     [Fact]
+    public async Task PeersOnTheLocalLinkFindEachOtherWithoutBootstrapPeers()
+    {
+        static LibP2pSettings Discovering()
+        {
+            var settings = Settings(Ports.Free());
+            settings.EnableMdns = true;
+            return settings;
+        }
+        await using var a = new LibP2pNetworkAdapter(Discovering());
+        await a.InitializeAsync();
+        await using var b = new LibP2pNetworkAdapter(Discovering());
+        await b.InitializeAsync();
+
+        var forA = RandomNumberGenerator.GetBytes(20);
+        var received = FirstAsync(a, forA);
+        // A message reaches only peers connected when it is published, so b publishes until discovery has joined them.
+        for (var i = 0; i < 50 && !received.IsCompleted; i++)
+        {
+            await b.PublishMessageAsync(Message(forA, "found on the local link"));
+            await Task.Delay(200);
+        }
+        Assert.Equal("found on the local link", Encoding.UTF8.GetString((await WithinAsync(received)).Payload));
+    }
+
+    [Fact]
     public async Task IdentityRecordPublishedByOnePeerIsFetchedVerifiedByAnother()
     {
         await using var a = new LibP2pNetworkAdapter(Settings(Ports.Free()));

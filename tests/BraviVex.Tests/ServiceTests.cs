@@ -56,6 +56,9 @@ internal sealed class ServiceProcess : IDisposable
         }
     }
 
+    /// <summary>Waits up to 30 s for the process to end and gives its exit code.</summary>
+    public int ExitCode => _process.WaitForExit(30_000) ? _process.ExitCode : throw new TimeoutException("service still running");
+
     public void Dispose()
     {
         if (!_process.HasExited)
@@ -100,6 +103,13 @@ public class ServiceTests
         await pop3.AuthenticateAsync("me", "mail-secret");
         var received = await pop3.GetMessageAsync(0);
         Assert.Equal(("Note to self", "remember the milk"), (received.Subject, received.TextBody.Trim()));
+    }
+
+    [Fact]
+    public void WeakKeystorePasswordEndsTheStart()
+    {
+        using var service = new ServiceProcess(TestHome.Create(), new() { ["BRAVIVEX_KEYSTORE_PASSWORD"] = "password" });
+        Assert.Equal(1, service.ExitCode);
     }
 
     private static async Task<(string Type, JsonElement Body)> AskAsync(IpcClient client, string type, object payload)

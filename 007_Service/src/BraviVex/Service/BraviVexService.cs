@@ -60,6 +60,8 @@ public sealed class BraviVexService : BackgroundService
         ILoggerFactory loggerFactory)
     {
         _options = options.Value;
+        // Runs while the host starts, so a weak password ends the start before anything listens.
+        _options.ValidateSecurePasswords();
         _keyManager = keyManager;
         _messageCrypto = messageCrypto;
         _proofOfWork = proofOfWork;
@@ -76,8 +78,6 @@ public sealed class BraviVexService : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        _options.ValidateSecurePasswords();
-
         Directory.CreateDirectory(Path.GetDirectoryName(_options.ExpandedDatabasePath)!);
         var messageStore = new SqliteMessageStore(_options.ExpandedDatabasePath);
         await messageStore.InitializeAsync(stoppingToken).ConfigureAwait(false);
