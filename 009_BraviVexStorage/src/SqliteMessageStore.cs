@@ -154,12 +154,7 @@ public sealed class SqliteMessageStore : SqliteStore, IMessageStore
             ReadSummary, ct, ("@folder", folder.ToString()), ("@take", take), ("@skip", skip)).ConfigureAwait(false);
 
     public Task<int> GetMessageCountAsync(MessageFolder folder, CancellationToken ct = default) =>
-        RunAsync(async connection =>
-        {
-            using var cmd = Command(connection, "SELECT COUNT(*) FROM messages WHERE folder = @folder AND is_deleted = 0",
-                [("@folder", folder.ToString())]);
-            return Convert.ToInt32(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false));
-        }, ct);
+        CountAsync("SELECT COUNT(*) FROM messages WHERE folder = @folder AND is_deleted = 0", ct, ("@folder", folder.ToString()));
 
     public Task MarkAsReadAsync(Guid id, bool isRead = true, CancellationToken ct = default) =>
         ExecuteAsync("UPDATE messages SET is_read = @isRead WHERE id = @id", ct, ("@isRead", isRead), ("@id", id.ToString()));

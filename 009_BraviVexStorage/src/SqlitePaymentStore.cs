@@ -137,11 +137,7 @@ public sealed class SqlitePaymentStore : SqliteStore, IPaymentStore
         DateTime? endDate = null, CancellationToken ct = default)
     {
         var (where, parameters) = Filter(direction, status, startDate, endDate);
-        return RunAsync(async connection =>
-        {
-            using var cmd = Command(connection, $"SELECT COUNT(*) FROM payments WHERE {where}", parameters);
-            return Convert.ToInt32(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false));
-        }, ct);
+        return CountAsync($"SELECT COUNT(*) FROM payments WHERE {where}", ct, parameters.ToArray());
     }
 
     private static (string Where, List<(string Name, object? Value)> Parameters) Filter(

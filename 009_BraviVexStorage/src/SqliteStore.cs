@@ -65,6 +65,16 @@ public abstract class SqliteStore : IAsyncDisposable
         params (string Name, object? Value)[] parameters) =>
         RunAsync(connection => ReadAllAsync(Command(connection, sql, parameters), map, ct), ct);
 
+    /// <summary>
+    /// Runs one COUNT query with the given parameters.
+    /// </summary>
+    protected Task<int> CountAsync(string sql, CancellationToken ct, params (string Name, object? Value)[] parameters) =>
+        RunAsync(async connection =>
+        {
+            using var cmd = Command(connection, sql, parameters);
+            return Convert.ToInt32(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false));
+        }, ct);
+
     protected static SqliteCommand Command(SqliteConnection connection, string sql, IEnumerable<(string Name, object? Value)> parameters)
     {
         var cmd = connection.CreateCommand();

@@ -40,7 +40,7 @@ public sealed record PaymentProof
             return PaymentVerificationResult.Failure($"Payment of {AmountSats} sats is below the minimum of {minimumSats} sats");
         if (DateTimeOffset.UtcNow - Timestamp > maxAge)
             return PaymentVerificationResult.Failure("Payment proof is too old");
-        if (Preimage == null || !CryptographicOperations.FixedTimeEquals(SHA256.HashData(Preimage), PaymentHash))
+        if (Preimage == null || !Lightning.LnurlInvoiceService.ValidatePreimage(Preimage, PaymentHash))
             return PaymentVerificationResult.Failure("Preimage does not match the payment hash");
 
         return new PaymentVerificationResult { IsValid = true, VerifiedAmountSats = AmountSats };
