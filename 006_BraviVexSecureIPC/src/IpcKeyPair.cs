@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using NSec.Cryptography;
@@ -134,6 +135,35 @@ public sealed class IpcKeyPair : IDisposable
         // exception rather than false.
         var publicKey = NSec.Cryptography.PublicKey.Import(algorithm, publicKeyBytes, KeyBlobFormat.RawPublicKey);
         return algorithm.Verify(publicKey, data, signature);
+    }
+
+    /// <summary>
+    /// X25519 agreement between this key and the peer's Ed25519 public key, each taken in its
+    /// X25519 form, and HKDF-SHA256 over the secret with the given context: both ends get the same
+    /// 32 bytes, and only they can compute them.
+    /// </summary>
+    public byte[] AgreeSharedKey(byte[] remotePublicKey, byte[] context)
+    {
+        var seed = _privateKey.Export(KeyBlobFormat.RawPrivateKey);
+        var scalar = SHA512.HashData(seed)[..32];
+        Array.Clear(seed);
+        var algorithm = KeyAgreementAlgorithm.X25519;
+        using var localKey = Key.Import(algorithm, scalar, KeyBlobFormat.RawPrivateKey);
+        Array.Clear(scalar);
+
+        // Edwards y to Montgomery u: u = (1 + y) / (1 - y) mod 2^255 - 19.
+        var p = BigInteger.Pow(2, 255) - 19;
+        var yBytes = (byte[])remotePublicKey.Clone();
+        yBytes[^1] &= 0x7F;
+        var y = new BigInteger(yBytes, isUnsigned: true);
+        var u = (1 + y) * BigInteger.ModPow(((1 - y) % p + p) % p, p - 2, p) % p;
+        var uBytes = new byte[32];
+        u.TryWriteBytes(uBytes, out _, isUnsigned: true);
+        var remoteKey = NSec.Cryptography.PublicKey.Import(algorithm, uBytes, KeyBlobFormat.RawPublicKey);
+
+        using var secret = algorithm.Agree(localKey, remoteKey)
+            ?? throw new CryptographicException("Key agreement failed");
+        return KeyDerivationAlgorithm.HkdfSha256.DeriveBytes(secret, ReadOnlySpan<byte>.Empty, context, 32);
     }
 
     private static string ComputeFingerprint(byte[] publicKey)

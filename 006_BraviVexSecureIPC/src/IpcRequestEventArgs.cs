@@ -24,10 +24,15 @@ public sealed class IpcRequestEventArgs : EventArgs
     /// </summary>
     public async Task SendResponseAsync(IpcMessage response)
     {
-        await _sendResponse(response).ConfigureAwait(false);
-        // SetResult throws on a second call, so each request can be answered only once; if sending
-        // fails, the waiting listener is never released.
-        _responseComplete.SetResult();
+        try
+        {
+            await _sendResponse(response).ConfigureAwait(false);
+        }
+        finally
+        {
+            // Released whether or not the send worked, so a failed send never holds the listener.
+            _responseComplete.TrySetResult();
+        }
     }
 
     /// <summary>

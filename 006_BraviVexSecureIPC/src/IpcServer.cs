@@ -312,12 +312,15 @@ public sealed class IpcServer : IDisposable
             await stream.FlushAsync(ct).ConfigureAwait(false);
         });
         
-        // If no handler is attached, or the handler never sends a response, the wait below never
-        // completes and blocks this listener.
-        RequestReceived?.Invoke(this, args);
+        // With no handler attached nobody answers, so the client is dropped at once; a handler that
+        // never answers is given up on after the time a message stays valid.
+        var handler = RequestReceived;
+        if (handler == null)
+            return;
+        handler.Invoke(this, args);
         
         // Wait for application to handle the request
-        await args.WaitForResponseAsync().ConfigureAwait(false);
+        await args.WaitForResponseAsync().WaitAsync(TimeSpan.FromSeconds(30), ct).ConfigureAwait(false);
     }
     
     private async Task<bool> TryAutoEstablishChannelAsync(byte[] encryptedData, Stream stream, CancellationToken ct)

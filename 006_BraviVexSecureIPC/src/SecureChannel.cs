@@ -207,7 +207,7 @@ namespace BraviVex.SecureIPC
         }
 
         /// <summary>
-        /// Derives a symmetric key by hashing both public keys
+        /// Derives a symmetric key by X25519 agreement with the remote key, bound to both public keys
         /// </summary>
         private byte[] DeriveSharedKey(byte[] remotePublicKey)
         {
@@ -230,8 +230,7 @@ namespace BraviVex.SecureIPC
             Array.Copy(firstKey, 0, combined, 0, firstKey.Length);
             Array.Copy(secondKey, 0, combined, firstKey.Length, secondKey.Length);
 
-            // Use SHA256 for key derivation
-            return SHA256.HashData(combined);
+            return _localKeyPair.AgreeSharedKey(remotePublicKey, combined);
         }
 
         private static int CompareBytes(byte[] a, byte[] b)
