@@ -81,9 +81,11 @@ public sealed class KeyManager : IKeyManager
         }
         catch { }
         
-        // WriteAllBytes replaces the whole file; if the process stops partway, the previous
-        // keystore is lost.
-        File.WriteAllBytes(keystorePath, encryptedData);
+        // The new keystore is written beside the old one and then moved over it, so a write that
+        // stops partway leaves the previous keystore whole.
+        var tempPath = keystorePath + ".tmp";
+        File.WriteAllBytes(tempPath, encryptedData);
+        File.Move(tempPath, keystorePath, overwrite: true);
         // Permissions are set only after the write, so until then the file carries the default
         // mode.
         if (OperatingSystem.IsLinux() || OperatingSystem.IsMacOS())
@@ -123,12 +125,12 @@ public sealed class KeyManager : IKeyManager
     /// </summary>
     public byte[] DeriveSharedSecret(byte[] myPrivateKey, byte[] theirPublicKey)
     {
-        // For ML-KEM, we need to perform encapsulation with their public key
-        // and decapsulation with our private key
-        // This is a simplified implementation - in practice, you'd need to
-        // store the ciphertext from encapsulation and perform decapsulation
-        var (myPublicKey, _) = _pqKeyManager.EncapsulateMlKem(theirPublicKey);
-        return myPublicKey; // Return the shared secret from encapsulation
+        // ML-KEM has no agreement from two key pairs alone: the secret is shared only through the
+        // ciphertext that encapsulation makes and the key holder decapsulates, as MessageCrypto
+        // does. A secret made here would be one the peer could never derive.
+        throw new NotSupportedException(
+            "ML-KEM derives no shared secret from a private and a public key; use " +
+            "PostQuantumKeyManager.EncapsulateMlKem and DecapsulateMlKem with the ciphertext.");
     }
     
     /// <summary>

@@ -318,7 +318,7 @@ internal class HKDF : IDisposable
         var tLen = 0;
         var okmPos = 0;
 
-        for (byte i = 1; i <= n; i++)
+        for (var i = 1; i <= n; i++)
         {
             using var hmac = new HMACSHA256(_prk);
             
@@ -331,9 +331,8 @@ internal class HKDF : IDisposable
                 hmac.TransformBlock(info.ToArray(), 0, info.Length, null, 0);
             
             // The one-byte counter goes in last, after the previous block and the info. The loop
-            // counter is a byte, and n is capped at 255 above, so i never wraps and the loop
-            // always ends.
-            hmac.TransformFinalBlock(new byte[] { i }, 0, 1);
+            // counter is an int, so with n capped at 255 it never wraps and the loop always ends.
+            hmac.TransformFinalBlock(new byte[] { (byte)i }, 0, 1);
             
             var mac = hmac.Hash!;
             // T is overwritten in place, so the next iteration must read it before this copy.

@@ -22,6 +22,9 @@ public class CryptoTests
         Assert.Equal(keyPair.EncryptionPrivateKey, loaded.EncryptionPrivateKey);
         Assert.ThrowsAny<CryptographicException>(() => keyManager.LoadKeyPair(path, "wrong"));
         Assert.False(File.Exists(path + ".lock"));
+        // Two key pairs alone give ML-KEM no secret both sides could derive.
+        Assert.Throws<NotSupportedException>(() =>
+            keyManager.DeriveSharedSecret(keyPair.EncryptionPrivateKey, loaded.EncryptionPublicKey));
     }
 
     [Fact]
