@@ -27,7 +27,7 @@ public static class Bech32
         var data5 = ConvertBits(data, 8, 5, true);
 
         // Create checksum
-        var checksum = CreateChecksum(hrp, data5);
+        var checksum = CreateChecksum(hrp.ToLowerInvariant(), data5);
 
         // Combine HRP + data + checksum
         var result = new char[hrp.Length + 1 + data5.Length + checksum.Length];

@@ -119,6 +119,12 @@ public sealed record IdentityRecord
         if (Signature.Length == 0 || SigningPublicKey.Length != 1952)
             return false;
 
+        // The key hash and address must be the signing key's own, or one key could sign a record
+        // that claims another identity.
+        if (!KeyHash.AsSpan().SequenceEqual(ComputeKeyHash(SigningPublicKey))
+            || Address != new BraviVexAddress(SigningPublicKey).Address)
+            return false;
+
         // This has to produce exactly the bytes Sign produced, so any field change after signing,
         // including UpdatedAt or TtlSeconds, makes verification fail.
         var signableData = GetSignableData();

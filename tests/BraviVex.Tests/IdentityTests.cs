@@ -25,6 +25,9 @@ public class IdentityTests
         var changed = address.Address[..^1] + (last == 'q' ? 'p' : 'q');
         Assert.False(BraviVexAddress.IsValid(changed));
         Assert.False(BraviVexAddress.IsValid("abc1" + address.Address[4..]));
+        var (hrp, data) = Bech32.Decode(Bech32.Encode("DML", keys.SigningPublicKey[..20]));
+        Assert.Equal("dml", hrp);
+        Assert.Equal(keys.SigningPublicKey[..20], data);
     }
 
     [Fact]
@@ -43,6 +46,11 @@ public class IdentityTests
         Assert.False((copy with { TtlSeconds = 1 }).VerifySignature());
         Assert.False((copy with { EncryptionPublicKey = Keys.GenerateIdentityKeyPair().EncryptionPublicKey }).VerifySignature());
         Assert.True((copy with { UpdatedAt = DateTimeOffset.UtcNow.AddDays(-2) }).IsExpired());
+
+        // A record signed with one key that claims another identity's address and key hash.
+        var other = IdentityRecord.Create(Keys.GenerateIdentityKeyPair());
+        var claimed = record with { Address = other.Address, KeyHash = other.KeyHash };
+        Assert.False(claimed.Sign(keys).VerifySignature());
     }
 
     [Fact]
