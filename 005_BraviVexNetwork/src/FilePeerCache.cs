@@ -71,10 +71,10 @@ public sealed class FilePeerCache : IPeerCache
                     _logger?.LogInformation("Loaded {Count} cached peers from {Path}", _peers.Count, _filePath);
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // A corrupt or unreadable file yields an empty cache instead of an exception, so
-                // startup proceeds without cached peers.
+                // startup proceeds without cached peers. A cancelled load stays unloaded.
                 _logger?.LogWarning(ex, "Failed to load peer cache from {Path}", _filePath);
                 _peers = [];
             }

@@ -25,7 +25,8 @@ namespace BraviVex.Network;
 /// </remarks>
 public sealed class InMemoryNetworkAdapter : INetworkAdapter
 {
-    private readonly ConcurrentDictionary<string, Channel<NetworkMessage>> _subscriptions = new();
+    /// <summary>One channel per running subscription, with the recipient key it listens on.</summary>
+    private readonly ConcurrentDictionary<Channel<NetworkMessage>, string> _subscriptions = new();
     private readonly ConcurrentDictionary<Guid, NetworkMessage> _messages = new();
     private readonly ConcurrentDictionary<string, IdentityRecord> _identityRecords = new();
     private readonly TimeSpan _defaultTtl;
@@ -60,11 +61,12 @@ public sealed class InMemoryNetworkAdapter : INetworkAdapter
 
         // Notify subscribers
         var keyHashHex = Convert.ToHexString(msg.RecipientKeyHash);
-        if (_subscriptions.TryGetValue(keyHashHex, out var channel))
+        foreach (var (channel, key) in _subscriptions)
         {
             // With no subscriber yet, the message is only stored; a later subscriber picks it up
             // from the replay of stored messages.
-            channel.Writer.TryWrite(msg);
+            if (key == keyHashHex)
+                channel.Writer.TryWrite(msg);
         }
 
         return Task.CompletedTask;
@@ -77,32 +79,41 @@ public sealed class InMemoryNetworkAdapter : INetworkAdapter
     {
         var keyHashHex = Convert.ToHexString(recipientKeyHash);
 
-        // Create or get channel for this recipient
-        var channel = _subscriptions.GetOrAdd(keyHashHex, _ => 
-            Channel.CreateUnbounded<NetworkMessage>(new UnboundedChannelOptions
+        // Each subscription has its own channel, so every subscriber gets every live message, and
+        // the channel goes away when the subscription ends.
+        var channel = Channel.CreateUnbounded<NetworkMessage>(new UnboundedChannelOptions
             {
                 SingleReader = false,
                 SingleWriter = false
-            }));
-
-        // First, emit any existing matching messages
-        foreach (var msg in _messages.Values)
+            });
+        _subscriptions[channel] = keyHashHex;
+        try
         {
-            if (msg.RecipientKeyHash.SequenceEqual(recipientKeyHash) && !msg.IsExpired)
+            // First, emit any existing matching messages
+            var replayed = new HashSet<Guid>();
+            foreach (var msg in _messages.Values)
             {
-                yield return msg;
+                if (msg.RecipientKeyHash.SequenceEqual(recipientKeyHash) && !msg.IsExpired)
+                {
+                    replayed.Add(msg.Id);
+                    yield return msg;
+                }
+            }
+
+            // Then listen for new messages; one published during the replay is not given twice.
+            await foreach (var msg in channel.Reader.ReadAllAsync(ct))
+            {
+                // Expiry is checked again on read, since a message may expire while waiting in the
+                // channel.
+                if (!msg.IsExpired && !replayed.Contains(msg.Id))
+                {
+                    yield return msg;
+                }
             }
         }
-
-        // Then listen for new messages
-        await foreach (var msg in channel.Reader.ReadAllAsync(ct))
+        finally
         {
-            // Expiry is checked again on read, since a message may expire while waiting in the
-            // channel.
-            if (!msg.IsExpired)
-            {
-                yield return msg;
-            }
+            _subscriptions.TryRemove(channel, out _);
         }
     }
 
@@ -127,7 +138,7 @@ public sealed class InMemoryNetworkAdapter : INetworkAdapter
     public void Clear()
     {
         _messages.Clear();
-        foreach (var channel in _subscriptions.Values)
+        foreach (var channel in _subscriptions.Keys)
         {
             // Completing the writers ends any active ReadAllAsync loops, so running subscriptions
             // finish instead of hanging on a channel no longer in the dictionary.

@@ -261,9 +261,9 @@ public sealed class InMemoryStoreNode : IStoreNode
         if (_messages.Count > 0)
         {
             // Min over a concurrent snapshot; a purge racing this call can make it report a
-            // message that is already gone.
-            var minTimestamp = _messages.Values.Min(m => m.TimestampUnixMs);
-            oldest = DateTimeOffset.FromUnixTimeMilliseconds(minTimestamp);
+            // message that is already gone, or find none left.
+            var minTimestamp = _messages.Values.Min(m => (long?)m.TimestampUnixMs);
+            oldest = minTimestamp is long ms ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : null;
         }
 
         return Task.FromResult(new StoreNodeStats

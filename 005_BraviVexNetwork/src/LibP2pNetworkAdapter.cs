@@ -158,6 +158,8 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
                 services.AddLogging(lb => lb.AddProvider(new PassthroughLoggerProvider(_logger)));
             }
 
+            // A provider left by an earlier attempt that failed is disposed before it is replaced.
+            if (_serviceProvider is not null) await _serviceProvider.DisposeAsync().ConfigureAwait(false);
             _serviceProvider = services.BuildServiceProvider();
 
             // Get peer factory from DI
@@ -703,8 +705,12 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
         }
         else
         {
-            // The pending queue has no size limit; expired entries are only discarded when a
-            // subscriber drains it.
+            // Most recipients live on other nodes and never subscribe here, so expired entries are
+            // dropped from every queue whenever a message is queued.
+            foreach (ConcurrentQueue<NetworkMessage> pendingQueue in _pending.Values)
+            {
+                while (pendingQueue.TryPeek(out NetworkMessage? head) && head.IsExpired) pendingQueue.TryDequeue(out _);
+            }
             _pending.GetOrAdd(keyHashHex, _ => new ConcurrentQueue<NetworkMessage>()).Enqueue(networkMessage);
         }
 
@@ -786,7 +792,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
         {
             IsConnected = peerCount > 0,
             PeerCount = peerCount,
-            PendingMessages = _seenMessages.Count,
+            PendingMessages = _pending.Values.Sum(q => q.Count),
             MessagesReceived = Interlocked.Read(ref _messagesReceived),
             MessagesSent = Interlocked.Read(ref _messagesSent),
             StatusMessage = statusMsg,

@@ -80,7 +80,7 @@ public sealed class NatTraversalManager : IAsyncDisposable
                     break;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 _logger?.LogDebug(ex, "Failed to get external IP from {Service}", service);
             }

@@ -30,6 +30,19 @@ public class NetworkTests
     internal static async Task<T> WithinAsync<T>(Task<T> task, int seconds = 10) =>
         await task.WaitAsync(TimeSpan.FromSeconds(seconds));
 
+    private static Task<List<string>> ReadForAsync(INetworkAdapter adapter, byte[] keyHash, int milliseconds) =>
+        Task.Run(async () =>
+        {
+            var payloads = new List<string>();
+            try
+            {
+                await foreach (var message in adapter.SubscribeAsync(keyHash, new CancellationTokenSource(milliseconds).Token))
+                    payloads.Add(Encoding.UTF8.GetString(message.Payload));
+            }
+            catch (OperationCanceledException) { }
+            return payloads;
+        });
+
     private static Task<NetworkMessage> FirstAsync(INetworkAdapter adapter, byte[] keyHash) =>
         Task.Run(async () =>
         {
@@ -168,6 +181,16 @@ public class NetworkTests
         await adapter.PublishMessageAsync(Message(keyHash, "queued"));
         Assert.Equal("queued", Encoding.UTF8.GetString((await WithinAsync(FirstAsync(adapter, keyHash))).Payload));
 
+        // The ended subscription leaves nothing behind, and every running subscriber gets each message.
+        await adapter.PublishMessageAsync(Message(keyHash, "later"));
+        Assert.Equal(["later", "queued"], (await ReadForAsync(adapter, keyHash, 500)).Order());
+        var one = ReadForAsync(adapter, keyHash, 2000);
+        var two = ReadForAsync(adapter, keyHash, 2000);
+        await WithinAsync(Task.Run(async () => { while (adapter.SubscriptionCount < 2) await Task.Delay(10); return 0; }), 1);
+        await adapter.PublishMessageAsync(Message(keyHash, "live"));
+        Assert.Contains("live", await one);
+        Assert.Contains("live", await two);
+
         var keys = Keys.GenerateIdentityKeyPair();
         var record = IdentityRecord.Create(keys).Sign(keys);
         await adapter.PublishIdentityRecordAsync(record);
@@ -206,11 +229,15 @@ public class NetworkTests
         var message = Crypto.Encrypt(new PlaintextMessage { Body = "hi" }, sender, [recipient.EncryptionPublicKey], [recipient.SigningPublicKey]);
         var payments = new InMemoryPaymentVerifier();
         payments.SetPricing(message.Recipients[0].RecipientKeyHash, AttentionPricing.Create(100));
-        var validator = new NetworkMessageValidator(Crypto, Pow, minDifficulty: 12, reducedDifficulty: 4, paymentVerifier: payments);
+        var commitments = new InMemoryCommitmentProvider();
+        var validator = new NetworkMessageValidator(Crypto, Pow, minDifficulty: 12, reducedDifficulty: 4, paymentVerifier: payments, commitmentProvider: commitments);
 
         var (powJson, messageJson) = await PayloadPartsAsync(message, 12);
         var good = await validator.ValidateAsync(Wrap(V1(powJson, messageJson)));
         Assert.True(good.IsValid, good.Details);
+        // A version 1 payload whose PoW length starts with the byte 2, like a version 2 payload.
+        var padded = powJson.Concat(Enumerable.Repeat((byte)' ', (258 - powJson.Length % 256) % 256)).ToArray();
+        Assert.True((await validator.ValidateAsync(Wrap(V1(padded, messageJson)))).IsValid);
         Assert.Equal(NetworkRejectionReason.MalformedPayload, (await validator.ValidateAsync(Wrap([1, 2, 3, 4, 5, 6, 7, 8, 9]))).RejectionReason);
 
         var (weakPow, _) = await PayloadPartsAsync(message, 4);
@@ -224,12 +251,16 @@ public class NetworkTests
         var senderAddress = new BraviVexAddress(sender.SigningPublicKey).Address;
         var tree = MerkleWhitelistTree.FromAddresses([senderAddress, "dml1someoneelse"]);
         var commitment = tree.CreateCommitment(recipient.SigningPublicKey);
+        await commitments.StoreCommitmentAsync(message.Recipients[0].RecipientKeyHash, commitment);
         var (lowPow, _) = await PayloadPartsAsync(message, 4);
         var withZk = NetworkPayloadParser.CreatePayloadV2(lowPow, messageJson, tree.GenerateWitness(Encoding.UTF8.GetBytes(senderAddress)), commitment);
         var zkResult = await validator.ValidateAsync(Wrap(withZk));
         Assert.Equal((true, true), (zkResult.IsValid, zkResult.HasValidZkProof));
         var wrongZk = NetworkPayloadParser.CreatePayloadV2(lowPow, messageJson, tree.GenerateWitness(Encoding.UTF8.GetBytes("dml1someoneelse")), commitment);
         Assert.Equal(NetworkRejectionReason.InsufficientPoW, (await validator.ValidateAsync(Wrap(wrongZk))).RejectionReason);
+        var ownTree = MerkleWhitelistTree.FromAddresses([senderAddress]);
+        var ownZk = NetworkPayloadParser.CreatePayloadV2(lowPow, messageJson, ownTree.GenerateWitness(Encoding.UTF8.GetBytes(senderAddress)), ownTree.CreateCommitment(recipient.SigningPublicKey));
+        Assert.Equal(NetworkRejectionReason.InsufficientPoW, (await validator.ValidateAsync(Wrap(ownZk))).RejectionReason);
 
         var preimage = RandomNumberGenerator.GetBytes(32);
         var proof = new PaymentProof { PaymentHash = SHA256.HashData(preimage), Preimage = preimage, AmountSats = 100, Invoice = "lnbc1u1..." };

@@ -29,6 +29,7 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
     private readonly IMessageCrypto _messageCrypto;
     private readonly IProofOfWork _proofOfWork;
     private readonly IPaymentVerifier _paymentVerifier;
+    private readonly IWhitelistCommitmentProvider? _commitmentProvider;
     private readonly int _minDifficulty;
     private readonly int _reducedDifficulty;
     private readonly TimeSpan _maxMessageAge;
@@ -49,6 +50,7 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
     /// <param name="maxMessageAge">Maximum age for message timestamps.</param>
     /// <param name="paymentVerifier">Optional payment verifier for PoW bypass (Public Presence Principle).</param>
     /// <param name="logger">Logger instance.</param>
+    /// <param name="commitmentProvider">Recipients' registered whitelist commitments; without it no ZK proof counts.</param>
     public NetworkMessageValidator(
         IMessageCrypto messageCrypto,
         IProofOfWork proofOfWork,
@@ -56,7 +58,8 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
         int reducedDifficulty = 5,
         TimeSpan? maxMessageAge = null,
         IPaymentVerifier? paymentVerifier = null,
-        ILogger<NetworkMessageValidator>? logger = null)
+        ILogger<NetworkMessageValidator>? logger = null,
+        IWhitelistCommitmentProvider? commitmentProvider = null)
     {
         _messageCrypto = messageCrypto ?? throw new ArgumentNullException(nameof(messageCrypto));
         _proofOfWork = proofOfWork ?? throw new ArgumentNullException(nameof(proofOfWork));
@@ -65,6 +68,7 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
         _reducedDifficulty = reducedDifficulty;
         _maxMessageAge = maxMessageAge ?? TimeSpan.FromHours(24);
         _logger = logger ?? NullLogger<NetworkMessageValidator>.Instance;
+        _commitmentProvider = commitmentProvider;
     }
 
     /// <inheritdoc/>
@@ -141,7 +145,7 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
         // Check ZK proof (enables reduced PoW if valid)
         if (parsed.HasZkProof)
         {
-            hasValidZkProof = VerifyZkProof(messageId, parsed);
+            hasValidZkProof = await VerifyZkProofAsync(messageId, parsed).ConfigureAwait(false);
             if (hasValidZkProof)
             {
                 requiredDifficulty = _reducedDifficulty;
@@ -252,9 +256,9 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
         }
     }
 
-    private bool VerifyZkProof(Guid messageId, ParsedPayload parsed)
+    private async Task<bool> VerifyZkProofAsync(Guid messageId, ParsedPayload parsed)
     {
-        if (parsed.ZkWitness is null || parsed.ZkCommitment is null)
+        if (parsed.ZkWitness is null || parsed.ZkCommitment is null || _commitmentProvider is null)
         {
             return false;
         }
@@ -264,8 +268,17 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
             // Compute sender's address from their signing key
             var senderAddress = ComputeSenderAddress(parsed.Message.SenderSigningKey);
 
+            // The sender's commitment counts only when it is the one the recipient registered;
+            // any other is a tree of the sender's own making.
+            var recipientKeyHash = parsed.Message.Recipients.FirstOrDefault()?.RecipientKeyHash ?? Array.Empty<byte>();
+            var registered = await _commitmentProvider.GetCommitmentAsync(recipientKeyHash).ConfigureAwait(false);
+            if (registered is null || !registered.Root.AsSpan().SequenceEqual(parsed.ZkCommitment.Root))
+            {
+                return false;
+            }
+
             // Verify their ZK proof against the network-registered commitment
-            var valid = ZkWhitelistFilter.VerifyMembership(senderAddress, parsed.ZkWitness, parsed.ZkCommitment);
+            var valid = ZkWhitelistFilter.VerifyMembership(senderAddress, parsed.ZkWitness, registered);
 
             if (valid)
             {
@@ -293,6 +306,13 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
 
     private NetworkValidationResult ValidateTimestamp(Guid messageId, ParsedPayload parsed)
     {
+        // A time outside the dates DateTimeOffset can hold is rejected rather than thrown on.
+        if (parsed.Message.TimestampMs < DateTimeOffset.MinValue.ToUnixTimeMilliseconds()
+            || parsed.Message.TimestampMs > DateTimeOffset.MaxValue.ToUnixTimeMilliseconds())
+        {
+            return NetworkValidationResult.Failure(NetworkRejectionReason.StaleTimestamp, "Message timestamp is out of range");
+        }
+
         var messageTime = DateTimeOffset.FromUnixTimeMilliseconds(parsed.Message.TimestampMs);
         var now = DateTimeOffset.UtcNow;
         var age = now - messageTime;

@@ -69,14 +69,15 @@ public static class NetworkPayloadParser
                 return null;
             }
 
-            // Check version byte
+            // Check version byte. A version 1 payload whose PoW length has a low byte of 2 or 3
+            // starts the same way, so it is read as version 1 when the newer format does not fit.
             if (payload[0] == PayloadVersion3)
             {
-                return TryParseV3(payload);
+                return TryParseV3(payload) ?? TryParseV1(payload);
             }
             else if (payload[0] == PayloadVersion2)
             {
-                return TryParseV2(payload);
+                return TryParseV2(payload) ?? TryParseV1(payload);
             }
             else
             {

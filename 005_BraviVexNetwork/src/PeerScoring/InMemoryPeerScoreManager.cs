@@ -246,8 +246,10 @@ public sealed class InMemoryPeerScoreManager : IPeerScoreManager
         score.IsBanned = false;
         score.BannedAt = null;
         score.BanExpiry = null;
-        // GoodForwards and BadForwards are not reset here. The next recorded forward recomputes
-        // Score from those counters.
+        // GoodForwards and BadForwards start again too, or the next recorded forward would recompute
+        // Score from the old counters and ban the peer again at once.
+        score.GoodForwards = 0;
+        score.BadForwards = 0;
         score.Score = 0; // Give a chance to reform
     }
 }
