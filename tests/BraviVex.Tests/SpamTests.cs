@@ -72,6 +72,9 @@ public class SpamTests
         var copy = AttentionPricing.Deserialize(pricing.Serialize());
         Assert.Equal((pricing.PriceSats, pricing.LightningAddress), (copy.PriceSats, copy.LightningAddress));
         Assert.Equal(pricing.OwnerKeyHash, copy.OwnerKeyHash);
+        var badLength = pricing.Serialize();
+        BitConverter.GetBytes(-1).CopyTo(badLength, badLength.Length - 8 - 1 - 4);
+        Assert.Throws<InvalidDataException>(() => AttentionPricing.Deserialize(badLength));
     }
 
     [Fact]
@@ -88,6 +91,9 @@ public class SpamTests
         Assert.True(ok.IsValid, ok.ErrorMessage);
         Assert.Equal(1.0, ok.ReductionFactor);
         Assert.False((await verifier.VerifyAsync(copy, recipient)).IsValid); // used once
+        byte[] otherRecipient = [4, 5, 6];
+        verifier.SetPricing(otherRecipient, AttentionPricing.Create(1000));
+        Assert.False((await verifier.VerifyAsync(copy, otherRecipient)).IsValid); // nor for anyone else
 
         var other = RandomNumberGenerator.GetBytes(32);
         var fresh = proof with { PaymentHash = SHA256.HashData(other), Preimage = other };

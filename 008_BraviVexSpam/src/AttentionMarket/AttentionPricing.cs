@@ -147,8 +147,10 @@ public sealed record AttentionPricing
         var minimumPriceSats = reader.ReadUInt64();
         var lightningAddress = reader.ReadString();
         var lnurl = reader.ReadString();
-        // ReadBytes returns fewer bytes than asked for if the data ends early.
+        // A negative or oversized length is rejected before anything is allocated for it.
         var keyHashLength = reader.ReadInt32();
+        if (keyHashLength < 0 || keyHashLength > ms.Length - ms.Position)
+            throw new InvalidDataException($"Invalid owner key hash length: {keyHashLength}");
         var ownerKeyHash = reader.ReadBytes(keyHashLength);
         var updatedAtMs = reader.ReadInt64();
 

@@ -59,7 +59,8 @@ public sealed record PaymentVerificationResult
 public sealed class InMemoryPaymentVerifier : IPaymentVerifier
 {
     private readonly ConcurrentDictionary<string, AttentionPricing> _pricings = new();
-    private readonly ConcurrentDictionary<string, HashSet<string>> _usedPayments = new();
+    /// <summary>Payment hashes already accepted, for any recipient: one payment buys one message.</summary>
+    private readonly HashSet<string> _usedPayments = [];
     private readonly TimeSpan _maxPaymentAge;
 
     public InMemoryPaymentVerifier(TimeSpan? maxPaymentAge = null)
@@ -92,9 +93,9 @@ public sealed class InMemoryPaymentVerifier : IPaymentVerifier
 
         // Check for double-use
         var paymentHashHex = Convert.ToHexString(proof.PaymentHash).ToLowerInvariant();
-        // Used hashes are kept per recipient, so the same payment hash can be accepted once for
-        // each different recipient.
-        var used = _usedPayments.GetOrAdd(recipientKey, _ => []);
+        // Used hashes are shared by all recipients, so a proof paid to one recipient cannot be
+        // shown to others as well.
+        var used = _usedPayments;
 
         // HashSet is not thread-safe. The lock makes the check and the add one step, so only one
         // of several concurrent calls with the same hash succeeds.
