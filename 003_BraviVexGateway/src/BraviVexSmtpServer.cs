@@ -245,7 +245,8 @@ public sealed class BraviVexMessageStore : MessageStore
                 {
                     Console.WriteLine($"[SMTP] Message submitted to network (recipients={recipientKeysList.Count})");
                 }
-            });
+            }).ContinueWith(t => _logger?.LogError(t.Exception, "Failed to submit message to network (async)"),
+                TaskContinuationOptions.OnlyOnFaulted);
 
             // OK means the message was encrypted and queued, not that the network accepted it.
             return SmtpResponse.Ok;

@@ -61,7 +61,8 @@ public interface IMailbox
     /// <param name="isRead">New read state, or null to leave unchanged.</param>
     /// <param name="isFlagged">New flagged state, or null to leave unchanged.</param>
     /// <param name="isAnswered">New answered state, or null to leave unchanged.</param>
-    Task UpdateFlagsAsync(int uid, bool? isRead = null, bool? isFlagged = null, bool? isAnswered = null);
+    /// <param name="isDeleted">New deleted state (IMAP \Deleted), or null to leave unchanged.</param>
+    Task UpdateFlagsAsync(int uid, bool? isRead = null, bool? isFlagged = null, bool? isAnswered = null, bool? isDeleted = null);
 
     /// <summary>
     /// Permanently removes all messages that have been marked for deletion.

@@ -132,6 +132,11 @@ public sealed class Pop3Server : IDisposable
             {
                 break;
             }
+            catch (Exception ex)
+            {
+                // A failed accept, such as a client that aborts, does not stop the server.
+                _logger?.LogError(ex, "Error accepting POP3 client");
+            }
         }
     }
 

@@ -13,7 +13,7 @@ namespace BraviVex.Gateway;
 public sealed class SmtpGatewayServer : IDisposable
 {
     private readonly SmtpServer.SmtpServer _server;
-    private readonly CancellationTokenSource _cancellationTokenSource;
+    private CancellationTokenSource _cancellationTokenSource;
     private Task? _serverTask;
     private bool _disposed;
 
@@ -140,8 +140,10 @@ public sealed class SmtpGatewayServer : IDisposable
             // Expected when cancellation token is triggered
         }
 
-        // Clearing the task lets Start be called again after a stop.
+        // Clearing the task and taking a fresh token lets Start be called again after a stop.
         _serverTask = null;
+        _cancellationTokenSource.Dispose();
+        _cancellationTokenSource = new CancellationTokenSource();
         Console.WriteLine("[SMTP] SMTP server stopped");
     }
 

@@ -22,6 +22,22 @@ public sealed class MailboxMessage
     public bool IsAnswered { get; init; }
     public bool IsDeleted { get; init; }
     public DateTimeOffset ReceivedAt { get; init; }
+
+    /// <summary>A copy with the given flags; a null argument keeps the current value.</summary>
+    public MailboxMessage WithFlags(bool? isRead, bool? isFlagged, bool? isAnswered, bool? isDeleted) => new()
+    {
+        Number = Number,
+        UniqueId = UniqueId,
+        Uid = Uid,
+        Size = Size,
+        Content = Content,
+        Subject = Subject,
+        IsRead = isRead ?? IsRead,
+        IsFlagged = isFlagged ?? IsFlagged,
+        IsAnswered = isAnswered ?? IsAnswered,
+        IsDeleted = isDeleted ?? IsDeleted,
+        ReceivedAt = ReceivedAt
+    };
 }
 
 /// <summary>
@@ -136,7 +152,7 @@ public sealed class InMemoryMailbox : IMailbox
                 Number = number,
                 UniqueId = uniqueId,
                 Uid = _nextUid,
-                Size = content.Length,
+                Size = System.Text.Encoding.UTF8.GetByteCount(content),
                 Content = content,
                 Subject = subject,
                 IsRead = false,
@@ -241,7 +257,7 @@ public sealed class InMemoryMailbox : IMailbox
     /// <summary>
     /// Updates message flags (IMAP STORE).
     /// </summary>
-    public Task UpdateFlagsAsync(int uid, bool? isRead = null, bool? isFlagged = null, bool? isAnswered = null)
+    public Task UpdateFlagsAsync(int uid, bool? isRead = null, bool? isFlagged = null, bool? isAnswered = null, bool? isDeleted = null)
     {
         lock (_lock)
         {
@@ -251,20 +267,7 @@ public sealed class InMemoryMailbox : IMailbox
             if (msg is not null)
             {
                 var idx = _messages.IndexOf(msg);
-                _messages[idx] = new MailboxMessage
-                {
-                    Number = msg.Number,
-                    UniqueId = msg.UniqueId,
-                    Uid = msg.Uid,
-                    Size = msg.Size,
-                    Content = msg.Content,
-                    Subject = msg.Subject,
-                    IsRead = isRead ?? msg.IsRead,
-                    IsFlagged = isFlagged ?? msg.IsFlagged,
-                    IsAnswered = isAnswered ?? msg.IsAnswered,
-                    IsDeleted = msg.IsDeleted,
-                    ReceivedAt = msg.ReceivedAt
-                };
+                _messages[idx] = msg.WithFlags(isRead, isFlagged, isAnswered, isDeleted);
             }
         }
         return Task.CompletedTask;

@@ -151,17 +151,18 @@ public sealed class StorageBackedMailbox : IMailbox
         }
     }
 
-    public async Task UpdateFlagsAsync(int uid, bool? isRead = null, bool? isFlagged = null, bool? isAnswered = null)
+    public async Task UpdateFlagsAsync(int uid, bool? isRead = null, bool? isFlagged = null, bool? isAnswered = null, bool? isDeleted = null)
     {
         // Update flags in storage
-        await _messageStore.UpdateMessageFlagsAsync(uid, isFlagged, isAnswered, isRead).ConfigureAwait(false);
+        await _messageStore.UpdateMessageFlagsAsync(uid, isFlagged, isAnswered, isRead, isDeleted).ConfigureAwait(false);
 
-        // Clear cache to force reload with updated flags
+        // The cached entry takes the new flags in place: a reload could number the messages anew
+        // and leave the deletion marks on other messages.
         lock (_lock)
         {
-            // The deletion marks are kept, but they refer to the numbering that will be rebuilt on
-            // reload.
-            _cachedMessages = null;
+            var index = _cachedMessages?.FindIndex(m => m.Uid == uid) ?? -1;
+            if (index >= 0)
+                _cachedMessages![index] = _cachedMessages[index].WithFlags(isRead, isFlagged, isAnswered, isDeleted);
         }
     }
 
@@ -203,7 +204,8 @@ public sealed class StorageBackedMailbox : IMailbox
         // Loads the whole folder at once, from offset 0 with no upper limit.
         var summaries = await _messageStore.ListMessagesAsync(_folder, 0, int.MaxValue).ConfigureAwait(false);
 
-        _cachedMessages = new List<MailboxMessage>();
+        // The list is filled first and published whole, so a reader never sees it half-built.
+        var loaded = new List<MailboxMessage>();
         // Numbers start at 1 and skip no gaps; a summary whose message has vanished is left out
         // without using a number.
         var messageNumber = 1;
@@ -217,12 +219,12 @@ public sealed class StorageBackedMailbox : IMailbox
             }
 
             var rfc2822 = ConvertToRfc2822(storedMessage, _contactBook);
-            _cachedMessages.Add(new MailboxMessage
+            loaded.Add(new MailboxMessage
             {
                 Number = messageNumber++,
                 UniqueId = storedMessage.Id.ToString(),
                 Uid = storedMessage.Uid,  // Preserve UID from database
-                Size = rfc2822.Length,
+                Size = System.Text.Encoding.UTF8.GetByteCount(rfc2822),
                 Content = rfc2822,
                 Subject = storedMessage.Subject ?? string.Empty,
                 IsRead = storedMessage.IsRead,
@@ -232,6 +234,8 @@ public sealed class StorageBackedMailbox : IMailbox
                 ReceivedAt = storedMessage.ReceivedAt
             });
         }
+
+        _cachedMessages = loaded;
     }
 
     private void EnsureCacheLoaded()

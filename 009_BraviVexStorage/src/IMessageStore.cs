@@ -61,7 +61,7 @@ public interface IMessageStore : IAsyncDisposable
     /// <summary>
     /// Updates message flags.
     /// </summary>
-    Task UpdateMessageFlagsAsync(int uid, bool? isFlagged = null, bool? isAnswered = null, bool? isRead = null, CancellationToken ct = default);
+    Task UpdateMessageFlagsAsync(int uid, bool? isFlagged = null, bool? isAnswered = null, bool? isRead = null, bool? isDeleted = null, CancellationToken ct = default);
 
     /// <summary>
     /// Permanently removes messages marked as deleted in a folder.

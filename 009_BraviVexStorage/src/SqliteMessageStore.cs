@@ -193,12 +193,12 @@ public sealed class SqliteMessageStore : SqliteStore, IMessageStore
     /// <summary>
     /// Changes only the flags that are given.
     /// </summary>
-    public Task UpdateMessageFlagsAsync(int uid, bool? isFlagged = null, bool? isAnswered = null, bool? isRead = null, CancellationToken ct = default) =>
+    public Task UpdateMessageFlagsAsync(int uid, bool? isFlagged = null, bool? isAnswered = null, bool? isRead = null, bool? isDeleted = null, CancellationToken ct = default) =>
         ExecuteAsync("""
             UPDATE messages SET is_flagged = COALESCE(@isFlagged, is_flagged), is_answered = COALESCE(@isAnswered, is_answered),
-                is_read = COALESCE(@isRead, is_read)
+                is_read = COALESCE(@isRead, is_read), is_deleted = COALESCE(@isDeleted, is_deleted)
             WHERE uid = @uid
-            """, ct, ("@isFlagged", isFlagged), ("@isAnswered", isAnswered), ("@isRead", isRead), ("@uid", uid));
+            """, ct, ("@isFlagged", isFlagged), ("@isAnswered", isAnswered), ("@isRead", isRead), ("@isDeleted", isDeleted), ("@uid", uid));
 
     public Task<int> ExpungeDeletedMessagesAsync(MessageFolder folder, CancellationToken ct = default) =>
         ExecuteAsync("DELETE FROM messages WHERE folder = @folder AND is_deleted = 1", ct, ("@folder", folder.ToString()));

@@ -85,6 +85,10 @@ public class GatewayTests
     public async Task SmtpSendsEncryptedSignedMailToContactsAddressesAndOneself()
     {
         await using var sender = await Sender.StartAsync();
+        // Stopped and started again, the server serves as before.
+        await sender.Smtp.StopAsync();
+        sender.Smtp.Start();
+        await Task.Delay(200);
         using var client = new SmtpClient();
         await client.ConnectAsync("127.0.0.1", sender.Port, SecureSocketOptions.None);
         await Assert.ThrowsAsync<AuthenticationException>(() => client.AuthenticateAsync("me", "wrong"));
@@ -172,6 +176,17 @@ public class GatewayTests
             Assert.Equal(1, await client.GetMessageCountAsync());
             Assert.Equal("Eins", (await client.GetMessageAsync(0)).Subject);
         }
+
+        // A flag update while a deletion is marked keeps the mark on its message, even when
+        // another client has removed an earlier one meanwhile.
+        var (a, b, c) = (Stored("A", "a"), Stored("B", "b"), Stored("C", "c"));
+        await using var three = await InboxAsync(a, b, c);
+        var mailbox = new StorageBackedMailbox(three);
+        mailbox.MarkForDeletion(2);
+        await three.MarkAsDeletedAsync(a.Id);
+        await mailbox.UpdateFlagsAsync(mailbox.GetMessage(3)!.Uid, isFlagged: true);
+        await mailbox.CommitDeletionsAsync();
+        Assert.Equal((true, false), ((await three.GetMessageAsync(b.Id)).IsDeleted, (await three.GetMessageAsync(c.Id)).IsDeleted));
     }
 
     [Fact]
@@ -214,11 +229,23 @@ public class GatewayTests
         var second = (await store.ListMessagesAsync(MessageFolder.Inbox))[1].Id;
         Assert.True((await store.GetMessageAsync(second)).IsRead);
 
-        await store.MarkAsDeletedAsync(second);
-        Assert.NotNull(await store.GetMessageAsync(second));
+        await inbox.AddFlagsAsync(summaries[1].UniqueId, MessageFlags.Deleted, false);
+        Assert.True((await store.GetMessageAsync(second)).IsDeleted);
         await inbox.ExpungeAsync();
         Assert.Null(await store.GetMessageAsync(second));
         await client.DisconnectAsync(true);
+
+        // Literals count bytes, so a message in raw UTF-8 arrives whole.
+        var raw = new InMemoryMailbox();
+        raw.AddMessage("raw", "Subject: raw\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: 8bit\r\n\r\nÜber ✓\r\n");
+        var rawPort = Ports.Free();
+        using var rawImap = new ImapServer(raw, (user, password) => password == "imap-pass", rawPort, IPAddress.Loopback);
+        rawImap.Start();
+        using var rawClient = new ImapClient();
+        await rawClient.ConnectAsync("127.0.0.1", rawPort, SecureSocketOptions.None);
+        await rawClient.AuthenticateAsync("me", "imap-pass");
+        await rawClient.Inbox.OpenAsync(FolderAccess.ReadOnly);
+        Assert.Equal("Über ✓", (await rawClient.Inbox.GetMessageAsync(0)).TextBody.Trim());
     }
 
     [Fact]

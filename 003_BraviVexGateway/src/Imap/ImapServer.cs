@@ -4,6 +4,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using BraviVex.Core;
 
 namespace BraviVex.Gateway.Imap;
@@ -279,11 +280,12 @@ public sealed class ImapServer : IDisposable
         var loginDisabled = IsLoginDisabled(session);
         // Example in StartTls mode before the upgrade: "CAPABILITY IMAP4rev1 STARTTLS
         // LOGINDISABLED". After the upgrade, and still unauthenticated: "CAPABILITY IMAP4rev1
-        // LOGIN STARTTLS".
+        // LOGIN".
         var capabilities = loginDisabled ? "CAPABILITY IMAP4rev1" : "CAPABILITY IMAP4rev1 LOGIN";
 
-        // Only advertise STARTTLS for StartTls mode before authentication
-        if (_securityMode == SecurityMode.StartTls && session.State == ImapState.NotAuthenticated)
+        // Only advertise STARTTLS for StartTls mode before authentication and before the upgrade
+        if (_securityMode == SecurityMode.StartTls && session.State == ImapState.NotAuthenticated
+            && !_tlsSessions.TryGetValue(session, out _))
         {
             capabilities += " STARTTLS";
         }
@@ -624,7 +626,7 @@ public sealed class ImapServer : IDisposable
                 case "BODY.PEEK[]":
                 case "BODY[]":
                     // Send literal with content (send raw content to preserve proper line endings)
-                    var bodyLiteral = $"{{{message.Content.Length}}}\r\n{message.Content}";
+                    var bodyLiteral = $"{{{Encoding.UTF8.GetByteCount(message.Content)}}}\r\n{message.Content}";
                     // Both forms reply under the name BODY[], and neither changes any flag here.
                     responses.Add($"BODY[] {bodyLiteral}");
                     break;
@@ -642,7 +644,7 @@ public sealed class ImapServer : IDisposable
                     {
                         var requestedFields = ExtractRequestedHeaderFields(item);
                         var specificHeaders = ExtractSpecificHeaders(message.Content, requestedFields);
-                        var headerLiteral = $"{{{specificHeaders.Length}}}\r\n{specificHeaders}";
+                        var headerLiteral = $"{{{Encoding.UTF8.GetByteCount(specificHeaders)}}}\r\n{specificHeaders}";
                         // Response item name is given without .PEEK
                         var responseItem = item.Replace(".PEEK", "", StringComparison.OrdinalIgnoreCase);
                         responses.Add($"{responseItem} {headerLiteral}");
@@ -922,8 +924,9 @@ public sealed class ImapServer : IDisposable
             bool? isRead = null;
             bool? isFlagged = null;
             bool? isAnswered = null;
+            bool? isDeleted = null;
 
-            // FLAGS sets all three marks, clearing any that are not listed. +FLAGS and -FLAGS
+            // FLAGS sets all four marks, clearing any that are not listed. +FLAGS and -FLAGS
             // touch only the listed marks and leave the rest null.
             if (operation == "FLAGS")
             {
@@ -931,6 +934,7 @@ public sealed class ImapServer : IDisposable
                 isRead = flagNames.Contains("\\SEEN");
                 isFlagged = flagNames.Contains("\\FLAGGED");
                 isAnswered = flagNames.Contains("\\ANSWERED");
+                isDeleted = flagNames.Contains("\\DELETED");
             }
             else if (operation == "+FLAGS")
             {
@@ -938,6 +942,7 @@ public sealed class ImapServer : IDisposable
                 if (flagNames.Contains("\\SEEN")) isRead = true;
                 if (flagNames.Contains("\\FLAGGED")) isFlagged = true;
                 if (flagNames.Contains("\\ANSWERED")) isAnswered = true;
+                if (flagNames.Contains("\\DELETED")) isDeleted = true;
             }
             else if (operation == "-FLAGS")
             {
@@ -945,6 +950,7 @@ public sealed class ImapServer : IDisposable
                 if (flagNames.Contains("\\SEEN")) isRead = false;
                 if (flagNames.Contains("\\FLAGGED")) isFlagged = false;
                 if (flagNames.Contains("\\ANSWERED")) isAnswered = false;
+                if (flagNames.Contains("\\DELETED")) isDeleted = false;
             }
             else
             {
@@ -953,7 +959,7 @@ public sealed class ImapServer : IDisposable
             }
 
             // Update flags in Mailbox
-            await session.Mailbox.UpdateFlagsAsync(message.Uid, isRead, isFlagged, isAnswered).ConfigureAwait(false);
+            await session.Mailbox.UpdateFlagsAsync(message.Uid, isRead, isFlagged, isAnswered, isDeleted).ConfigureAwait(false);
 
             // Refresh messages to get updated flags
             session.Mailbox.Refresh();
