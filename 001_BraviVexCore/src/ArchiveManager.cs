@@ -137,8 +137,7 @@ public sealed class ArchiveManager : IArchiveManager
                     foreach (var file in files)
                     {
                         // A file that fails to read or parse is logged and skipped, so one bad
-                        // file does not fail the whole query. Cancellation inside this loop is
-                        // caught the same way.
+                        // file does not fail the whole query. Cancellation ends the query.
                         try
                         {
                             var json = await File.ReadAllTextAsync(file, cancellationToken).ConfigureAwait(false);
@@ -148,7 +147,7 @@ public sealed class ArchiveManager : IArchiveManager
                                 archives.Add(record);
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception ex) when (ex is not OperationCanceledException)
                         {
                             _logger?.LogWarning(ex, "Failed to parse archive file: {File}", file);
                         }

@@ -40,6 +40,10 @@ public class CoreTests
         await store.StoreAsync("keystore-password", "s3cret");
         Assert.True(File.Exists(Path.Combine(home, ".bravivex", ".keystore-password")));
         Assert.Equal("s3cret", await store.RetrieveAsync("keystore-password"));
+        // The file alone, copied where its key file is not, does not give the password away.
+        var elsewhere = new EncryptedFileCredentialStore(Path.Combine(home, "elsewhere"));
+        File.Copy(Path.Combine(home, ".bravivex", ".keystore-password"), Path.Combine(home, "elsewhere", ".keystore-password"));
+        Assert.NotEqual("s3cret", await elsewhere.RetrieveAsync("keystore-password"));
 
         var primary = new EncryptedFileCredentialStore(Path.Combine(home, "primary"));
         var secondary = new EncryptedFileCredentialStore(Path.Combine(home, "secondary"));
@@ -47,6 +51,9 @@ public class CoreTests
         var replicating = new ReplicatingCredentialStore(primary, secondary);
         Assert.Equal("value-2", await replicating.RetrieveAsync("api"));
         Assert.Equal("value-2", await primary.RetrieveAsync("api")); // backfilled
+        await secondary.StoreAsync("unreadable", "value-3");
+        File.WriteAllBytes(Path.Combine(home, "primary", ".unreadable"), []); // the primary throws on it
+        Assert.Equal("value-3", await replicating.RetrieveAsync("unreadable"));
 
         await replicating.DeleteAsync("api");
         Assert.Null(await replicating.RetrieveAsync("api"));

@@ -7,10 +7,11 @@ namespace BraviVex.Core.CredentialStore;
 /// <summary>
 /// Cross-platform encrypted file-based credential storage with security warnings.
 /// On Windows: Uses DPAPI (real encryption)
-/// On Linux/macOS: Uses AES with a machine-derived key (OBFUSCATION only, NOT real encryption)
-///    - Key derived from machine-id is NOT a real secret
-///    - Any process running as the same user can derive the key
+/// On Linux/macOS: Uses AES with a random key kept beside the credentials in .credential-key
+///    - The key file is created readable by the owner alone (600)
+///    - Any process running as the same user can read the key file
 ///    - Security relies on file permissions (chmod 600) alone
+///    - Files written before the key file existed are still read with the machine-derived key
 /// Logs security warnings on Linux/macOS to alert operators of risks.
 /// </summary>
 public class EncryptedFileCredentialStore : ICredentialStore
@@ -43,7 +44,7 @@ public class EncryptedFileCredentialStore : ICredentialStore
         if (!OperatingSystem.IsWindows() && !_warningLogged)
         {
             _logger?.LogWarning("SECURITY WARNING: Using file-based credential storage on Linux/macOS. " +
-                "This is OBFUSCATION, not real encryption (any process can derive AES key from /etc/machine-id). " +
+                "The AES key lies in a file beside the credentials, so any process of this user can read it. " +
                 "Security relies on file permissions (chmod 600). For better security, install " +
                 "and use Secret Service (gnome-keyring) on Linux or Keychain on macOS.");
             _warningLogged = true;
@@ -123,9 +124,7 @@ public class EncryptedFileCredentialStore : ICredentialStore
             return ProtectedData.Protect(plaintextBytes, null, DataProtectionScope.CurrentUser);
         }
         
-        // The key is recomputed on every call from the machine identifier. If machine-id or the
-        // hostname changes, existing files no longer decrypt.
-        var key = DeriveMachineKey();
+        var key = GetOrCreateFileKey();
         
         using var aes = Aes.Create();
         aes.Key = key;
@@ -135,10 +134,11 @@ public class EncryptedFileCredentialStore : ICredentialStore
         var plaintext = Encoding.UTF8.GetBytes(credential);
         var encrypted = encryptor.TransformFinalBlock(plaintext, 0, plaintext.Length);
         
-        // Prepend IV to ciphertext
-        var result = new byte[aes.IV.Length + encrypted.Length];
-        Buffer.BlockCopy(aes.IV, 0, result, 0, aes.IV.Length);
-        Buffer.BlockCopy(encrypted, 0, result, aes.IV.Length, encrypted.Length);
+        // Prepend the format byte and the IV to the ciphertext
+        var result = new byte[1 + aes.IV.Length + encrypted.Length];
+        result[0] = KeyFileFormat;
+        Buffer.BlockCopy(aes.IV, 0, result, 1, aes.IV.Length);
+        Buffer.BlockCopy(encrypted, 0, result, 1 + aes.IV.Length, encrypted.Length);
         
         return result;
     }
@@ -164,17 +164,20 @@ public class EncryptedFileCredentialStore : ICredentialStore
             return plaintext;
         }
         
-        var key = DeriveMachineKey();
+        // Files from before the key file hold only the IV and whole blocks, a multiple of 16 bytes.
+        var fromKeyFile = encryptedData.Length % 16 == 1 && encryptedData[0] == KeyFileFormat;
+        var key = fromKeyFile ? GetOrCreateFileKey() : DeriveMachineKey();
+        var offset = fromKeyFile ? 1 : 0;
         
         using var aes = Aes.Create();
         aes.Key = key;
         
         // Extract IV from beginning of encrypted data
         var iv = new byte[aes.IV.Length];
-        var ciphertext = new byte[encryptedData.Length - iv.Length];
+        var ciphertext = new byte[encryptedData.Length - offset - iv.Length];
         
-        Buffer.BlockCopy(encryptedData, 0, iv, 0, iv.Length);
-        Buffer.BlockCopy(encryptedData, iv.Length, ciphertext, 0, ciphertext.Length);
+        Buffer.BlockCopy(encryptedData, offset, iv, 0, iv.Length);
+        Buffer.BlockCopy(encryptedData, offset + iv.Length, ciphertext, 0, ciphertext.Length);
         
         aes.IV = iv;
         
@@ -191,6 +194,40 @@ public class EncryptedFileCredentialStore : ICredentialStore
         return decrypted;
     }
     
+    /// <summary>
+    /// The first byte of files encrypted with the key file.
+    /// </summary>
+    private const byte KeyFileFormat = 2;
+
+    /// <summary>
+    /// 32 random bytes in ".credential-key", made on first use: the file is created with owner-only
+    /// permissions and moved into place whole, so no other user can read it at any moment and a
+    /// second process never sees it half-written.
+    /// </summary>
+    private byte[] GetOrCreateFileKey()
+    {
+        var path = Path.Combine(_credentialDirectory, ".credential-key");
+        if (!File.Exists(path))
+        {
+            var temp = $"{path}.{Guid.NewGuid():N}";
+            using (var stream = new FileStream(temp, new FileStreamOptions
+            {
+                Mode = FileMode.CreateNew,
+                Access = FileAccess.Write,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite
+            }))
+            {
+                stream.Write(RandomNumberGenerator.GetBytes(32));
+            }
+            try { File.Move(temp, path); }
+            catch (IOException) when (File.Exists(path)) { File.Delete(temp); } // made meanwhile by another process
+        }
+        return File.ReadAllBytes(path);
+    }
+
+    /// <summary>
+    /// The key of files written before the key file existed: a hash of the machine identifier.
+    /// </summary>
     private static byte[] DeriveMachineKey()
     {
         // Derive encryption key from machine-specific stable values

@@ -34,11 +34,16 @@ public sealed class ReplicatingCredentialStore : ICredentialStore
     public async Task StoreAsync(string key, string value)
     {
         // Both writes are always attempted, and a primary failure does not skip the secondary. If
-        // exactly one write fails, nothing is thrown and the two stores then disagree for this
-        // key.
+        // only the primary write fails, its old value is removed, so reads fall through to the
+        // secondary's new one.
         Exception? primaryEx = null, secondaryEx = null;
         try { await _primary.StoreAsync(key, value).ConfigureAwait(false); }
-        catch (Exception ex) { primaryEx = ex; }
+        catch (Exception ex)
+        {
+            primaryEx = ex;
+            try { await _primary.DeleteAsync(key).ConfigureAwait(false); }
+            catch { /* the primary may refuse this too */ }
+        }
 
         try { await _secondary.StoreAsync(key, value).ConfigureAwait(false); }
         catch (Exception ex) { secondaryEx = ex; }
@@ -55,9 +60,11 @@ public sealed class ReplicatingCredentialStore : ICredentialStore
     /// </summary>
     public async Task<string?> RetrieveAsync(string key)
     {
-        var primary = await _primary.RetrieveAsync(key).ConfigureAwait(false);
-        // An empty string counts as a miss, the same as null, so the read falls through to the
-        // secondary.
+        // A primary that fails, such as a locked keychain, counts as a miss like null and an empty
+        // string, so the read falls through to the secondary.
+        string? primary = null;
+        try { primary = await _primary.RetrieveAsync(key).ConfigureAwait(false); }
+        catch { /* read from the secondary below */ }
         if (!string.IsNullOrEmpty(primary)) return primary;
 
         var secondary = await _secondary.RetrieveAsync(key).ConfigureAwait(false);
@@ -74,15 +81,20 @@ public sealed class ReplicatingCredentialStore : ICredentialStore
         return null;
     }
 
-    /// <summary>Deletes from both backends; silently swallows any errors.</summary>
+    /// <summary>Deletes from both backends; throws if either delete failed.</summary>
     public async Task DeleteAsync(string key)
     {
-        // Both deletes must run. A copy left in the secondary would be found on the next read and
-        // backfilled into the primary. Errors are swallowed, so such a copy can survive unnoticed.
+        // Both deletes must run. A copy left in either would be found on the next read, so a
+        // failed delete is reported; a key that is not there is no failure for either store.
+        Exception? primaryEx = null, secondaryEx = null;
         try { await _primary.DeleteAsync(key).ConfigureAwait(false); }
-        catch { /* "not found" is acceptable */ }
+        catch (Exception ex) { primaryEx = ex; }
 
         try { await _secondary.DeleteAsync(key).ConfigureAwait(false); }
-        catch { /* "not found" is acceptable */ }
+        catch (Exception ex) { secondaryEx = ex; }
+
+        if (primaryEx != null || secondaryEx != null)
+            throw new AggregateException("Failed to delete credential from one or both stores",
+                new[] { primaryEx, secondaryEx }.OfType<Exception>());
     }
 }
