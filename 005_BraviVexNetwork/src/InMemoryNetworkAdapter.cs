@@ -82,10 +82,10 @@ public sealed class InMemoryNetworkAdapter : INetworkAdapter
         // Each subscription has its own channel, so every subscriber gets every live message, and
         // the channel goes away when the subscription ends.
         var channel = Channel.CreateUnbounded<NetworkMessage>(new UnboundedChannelOptions
-            {
-                SingleReader = false,
-                SingleWriter = false
-            });
+        {
+            SingleReader = false,
+            SingleWriter = false
+        });
         _subscriptions[channel] = keyHashHex;
         try
         {
