@@ -1,5 +1,5 @@
 // Stand-in for the CredentialManagement NuGet package (not served here): the members that
-// 001_BraviVexCore WindowsCredentialStore uses, handing the work on to the Windows Credential
+// BraviVex.Core WindowsCredentialStore uses, handing the work on to the Windows Credential
 // Manager through Meziantou.Framework.Win32.CredentialManager. Works only on Windows.
 using Win32 = Meziantou.Framework.Win32;
 
