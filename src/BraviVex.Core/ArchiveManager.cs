@@ -124,8 +124,8 @@ public sealed class ArchiveManager : IArchiveManager
 
         try
         {
-            // Whole day folders are walked, including endDate's day, and line 129 then trims to
-            // the exact times. For example, 10:00 on one day to 10:00 the next reads two folders.
+            // Whole day folders are walked, including endDate's day, and the timestamp check below
+            // then trims to the exact times. For example, 10:00 on one day to 10:00 the next reads two folders.
             var currentDate = startDate.Date;
             while (currentDate <= endDate.Date)
             {

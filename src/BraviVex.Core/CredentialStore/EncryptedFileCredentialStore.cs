@@ -40,7 +40,7 @@ public class EncryptedFileCredentialStore : ICredentialStore
         ArgumentException.ThrowIfNullOrEmpty(key);
         ArgumentException.ThrowIfNullOrEmpty(value);
         
-        // SECURITY WARNING on Linux/macOS: Obfuscation, not encryption
+        // SECURITY WARNING on Linux/macOS: the key lies in a file beside the credentials
         if (!OperatingSystem.IsWindows() && !_warningLogged)
         {
             _logger?.LogWarning("SECURITY WARNING: Using file-based credential storage on Linux/macOS. " +
@@ -116,7 +116,7 @@ public class EncryptedFileCredentialStore : ICredentialStore
     
     private byte[] EncryptCredential(string credential)
     {
-        // Use DPAPI on Windows, AES with machine-derived key on Linux/macOS (OBFUSCATION ONLY)
+        // Use DPAPI on Windows, AES with the key file's key on Linux/macOS
         if (OperatingSystem.IsWindows())
         {
             var plaintextBytes = Encoding.UTF8.GetBytes(credential);

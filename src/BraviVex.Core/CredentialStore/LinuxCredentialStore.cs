@@ -31,7 +31,7 @@ public class LinuxCredentialStore : ICredentialStore
             
             try
             {
-                RunSecretTool(new[] { "lookup", "application", "bravivex-test", "key", "availability-check" }, out _, 2000);
+                RunSecretTool(new[] { "lookup", AttributeApplication, "bravivex-test", AttributeKey, "availability-check" }, out _, 2000);
                 _isAvailable = true;
                 return true;
             }

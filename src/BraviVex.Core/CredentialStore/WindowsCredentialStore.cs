@@ -33,7 +33,7 @@ public class WindowsCredentialStore : ICredentialStore
                 // with the Credential Manager. If CredentialManagement throws, we're not available.
                 using var cred = new Credential
                 {
-                    Target = $"BraviVex:availability-check",
+                    Target = $"{TargetPrefix}availability-check",
                     Type = CredentialType.Generic
                 };
                 // The Load result is ignored, so a missing probe credential still counts as
