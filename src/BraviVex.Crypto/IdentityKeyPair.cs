@@ -61,8 +61,8 @@ public sealed class IdentityKeyPair
         var hash = sha256.ComputeHash(SigningPublicKey);
         // Takes the first 20 of the 32 hash bytes; changing this count changes every address
         // already derived.
-        var hashLower = hash[..20];
-        return "dml" + Base64UrlEncode(hashLower);
+        var keyHash = hash[..20];
+        return "dml" + Base64UrlEncode(keyHash);
     }
     
     /// <summary>

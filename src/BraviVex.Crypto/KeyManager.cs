@@ -328,7 +328,7 @@ public sealed class KeyManager : IKeyManager
     {
         // The smallest valid blob is 16 salt + 12 nonce + 16 tag = 44 bytes, which is an empty
         // plaintext; anything shorter cannot be sliced into these parts.
-        if (encryptedData.Length < SaltSize + NonceSize + 16) // 16 = ChaCha20-Poly1305 tag size
+        if (encryptedData.Length < SaltSize + NonceSize + EncryptionAlgorithm.TagSize)
             throw new CryptographicException("Invalid encrypted data format");
         
         // Extract salt, nonce, and ciphertext
@@ -439,7 +439,7 @@ public sealed class KeyManager : IKeyManager
     
     private byte[] DecryptMnemonic(byte[] encryptedMnemonic, string password)
     {
-        if (encryptedMnemonic.Length < SaltSize + NonceSize + 16)
+        if (encryptedMnemonic.Length < SaltSize + NonceSize + EncryptionAlgorithm.TagSize)
             throw new CryptographicException("Invalid encrypted mnemonic format");
         
         var salt = encryptedMnemonic[..SaltSize];

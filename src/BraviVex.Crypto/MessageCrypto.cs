@@ -60,7 +60,7 @@ public sealed class MessageCrypto : IMessageCrypto
         return new EncryptedMessage
         {
             Id = message.Id,
-            Version = 1,
+            Version = EncryptedMessage.CurrentVersion,
             SenderSigningKey = senderKeyPair.SigningPublicKey,
             SenderEncryptionKey = senderKeyPair.EncryptionPublicKey,
             Recipients = recipients,
@@ -85,7 +85,7 @@ public sealed class MessageCrypto : IMessageCrypto
 
         // 1088 bytes of ML-KEM ciphertext, then a 12-byte nonce, then at least a 16-byte tag, so
         // anything shorter than 1116 bytes cannot hold a sealed key.
-        if (recipientInfo.EncryptedKey.Length < 1088 + 12 + 16)
+        if (recipientInfo.EncryptedKey.Length < 1088 + NonceSize + EncryptionAlgorithm.TagSize)
             throw new CryptographicException("Invalid encrypted key format");
 
         var mlKemCiphertext = recipientInfo.EncryptedKey[..1088];
@@ -182,7 +182,7 @@ public sealed class MessageCrypto : IMessageCrypto
 
     private byte[] DecryptSymmetricKey(byte[] encryptedKeyWithNonce, byte[] sharedSecret)
     {
-        if (encryptedKeyWithNonce.Length < NonceSize + 16)
+        if (encryptedKeyWithNonce.Length < NonceSize + EncryptionAlgorithm.TagSize)
             throw new CryptographicException("Invalid encrypted key format");
 
         var keyNonce = encryptedKeyWithNonce[..NonceSize];
