@@ -195,8 +195,8 @@ public sealed class BraviVexMessageStore : MessageStore
             // Extract attachments
             var attachments = ExtractAttachments(message);
             
-            var toStr2 = string.Join(",", transaction.To.Select(a => a.AsAddress()));
-            Console.WriteLine($"[SMTP] SaveAsync From={message.From?.FirstOrDefault()} To={toStr2} Subject=\"{subject}\"");
+            var toAddresses = string.Join(",", transaction.To.Select(a => a.AsAddress()));
+            Console.WriteLine($"[SMTP] SaveAsync From={message.From?.FirstOrDefault()} To={toAddresses} Subject=\"{subject}\"");
             
             // Get sender key
             var senderKeyPair = _senderKeyProvider();

@@ -70,12 +70,11 @@ public sealed class ContactBookRecipientResolver : IRecipientResolver
                 // Only a local part that parses as a BraviVex address on its own gets the
                 // exact-address and network lookups; plain names that missed the contact book and
                 // ENS end at null.
-                if (BraviVexAddress.TryParse(local, out _))
+                if (BraviVexAddress.TryParse(local, out var parsed))
                 {
-                    var parsed = BraviVexAddress.TryParse(local, out var parsedAddr) ? parsedAddr : null;
                     // The local part is the address; the exact lookup runs first, then the
                     // network fallback below.
-                    var byExact = await _contactBook.GetContactByAddressAsync(parsed?.Address ?? "").ConfigureAwait(false);
+                    var byExact = await _contactBook.GetContactByAddressAsync(parsed.Address).ConfigureAwait(false);
                     if (byExact != null)
                     {
                         var keys = await GetKeysFromContactAsync(byExact).ConfigureAwait(false);
@@ -83,7 +82,7 @@ public sealed class ContactBookRecipientResolver : IRecipientResolver
                             return keys;
                     }
 
-                    if (_networkAdapter != null && parsed != null)
+                    if (_networkAdapter != null)
                     {
                         try
                         {
@@ -163,10 +162,10 @@ public sealed class ContactBookRecipientResolver : IRecipientResolver
         }
 
         // No @ — try contact name or handle
-        var contactByName2 = await FindContactByNameAsync(address).ConfigureAwait(false);
-        if (contactByName2 != null)
+        var contactByHandle = await FindContactByNameAsync(address).ConfigureAwait(false);
+        if (contactByHandle != null)
         {
-            var keys = await GetKeysFromContactAsync(contactByName2).ConfigureAwait(false);
+            var keys = await GetKeysFromContactAsync(contactByHandle).ConfigureAwait(false);
             if (keys != null)
                 return keys;
         }

@@ -285,7 +285,7 @@ public sealed class StorageBackedMailbox : IMailbox
         // Look up contact names for better display
         var senderContactName = message.FromDisplayName ?? LookupContactName(message.FromAddress, contactBook);
 
-            var senderAddress = !string.IsNullOrEmpty(senderContactName)
+        var senderAddress = !string.IsNullOrEmpty(senderContactName)
             ? SanitizeForEmailLocalPart(senderContactName) + "@bravivex.local"
             : EnsureLocalDomain(message.FromAddress);
 
@@ -307,7 +307,7 @@ public sealed class StorageBackedMailbox : IMailbox
         // Standard headers
         mimeMessage.Subject = message.Subject ?? "";
         mimeMessage.Date = message.SentAt ?? message.ReceivedAt;
-            mimeMessage.MessageId = $"{message.Id}@bravivex.local";
+        mimeMessage.MessageId = $"{message.Id}@bravivex.local";
 
         if (!string.IsNullOrEmpty(message.ThreadId))
         {

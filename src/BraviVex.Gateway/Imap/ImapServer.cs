@@ -388,7 +388,7 @@ public sealed class ImapServer : IDisposable
     private bool IsLoginDisabled(ImapSession session)
     {
         // LOGIN is refused only in StartTls mode, and only until this session has completed the
-        // upgrade. None and TlsOnly never disable it.
+        // upgrade. None and Tls never disable it.
         return _securityMode == SecurityMode.StartTls && !_tlsSessions.TryGetValue(session, out _);
     }
 
