@@ -29,7 +29,7 @@ public sealed record Contact
     public byte[] SigningPublicKey { get; init; } = [];
 
     /// <summary>
-    /// The contact's ML-KEM-1024 encryption public key.
+    /// The contact's ML-KEM-768 encryption public key.
     /// </summary>
     public byte[] EncryptionPublicKey { get; init; } = [];
 

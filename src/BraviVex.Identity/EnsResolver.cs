@@ -189,8 +189,7 @@ public sealed class EnsResolver : IEnsResolver, IDisposable
         // resolver address.
         var queryHandler = _web3.Eth.GetContractQueryHandler<TextFunction>();
 
-        var result = await queryHandler.QueryAsync<string>(resolverAddress, textFunction).ConfigureAwait(false);
-        return result;
+        return await queryHandler.QueryAsync<string>(resolverAddress, textFunction).ConfigureAwait(false);
     }
 
     /// <inheritdoc />
