@@ -24,16 +24,16 @@ namespace BraviVex.Network;
 /// <summary>
 /// libp2p-based network adapter using Nethermind.Libp2p.
 /// Implements <see cref="INetworkAdapter"/> for decentralized message distribution.
-/// Supports persistent peer discovery cache (Issue 4.4).
+/// Supports persistent peer discovery cache.
 /// </summary>
 public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
 {
     private readonly ConcurrentDictionary<string, Channel<NetworkMessage>> _subscriptions = new();
-    // #109: Pending message queue for store-and-forward.
+    // Pending message queue for store-and-forward.
     // Messages published before any subscriber exists are queued here, delivered on subscribe.
     private readonly ConcurrentDictionary<string, ConcurrentQueue<NetworkMessage>> _pending = new();
     private readonly ConcurrentDictionary<string, ITopic> _topics = new();
-    // #52: Per-peer IP deduplication — track connected peers by ID and by IP
+    // Per-peer IP deduplication — track connected peers by ID and by IP
     private readonly ConcurrentDictionary<string, byte> _connectedPeers = new(); // peer IDs
     /// <summary>
     /// Keys are "ip:port" strings in the form produced by ExtractIpPort.
@@ -52,20 +52,20 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
     /// paths.
     /// </summary>
     private readonly MemoryCache _seenMessages;
-    // #112: Shared cache for identity records (phonebook) keyed by account address hash
+    // Shared cache for identity records (phonebook) keyed by account address hash
     private readonly MemoryCache _identityRecords;
     private long _messagesAccepted;
     private long _messagesRejected;
-    // #60: Cancellation for the optional periodic peer-maintenance loop.
+    // Cancellation for the optional periodic peer-maintenance loop.
     private CancellationTokenSource? _peerMaintCts;
     private ServiceProvider? _serviceProvider;
     private ILocalPeer? _localPeer;
     private PubsubRouter? _router;
     private long _messagesSent;
     private long _messagesReceived;
-    // #77: mDNS peer discovery protocol instance.
+    // mDNS peer discovery protocol instance.
     private MDnsDiscoveryProtocol? _mdnsDiscovery;
-    // #60: NAT traversal manager for external IP and relay detection.
+    // NAT traversal manager for external IP and relay detection.
     private NatTraversalManager? _natManager;
     // Cancellation for the mDNS announce/discovery loops; cancelled on dispose.
     private CancellationTokenSource? _mdnsCts;
@@ -79,20 +79,20 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
     /// </summary>
     private string[] _listenAddresses = Array.Empty<string>();
 
-    // Topics are named after the recipient key hash (#70)
+    // Topics are named after the recipient key hash
     private const string TopicPrefix = "bravivex/v1/inbox/";
     private const string IdentityTopicPrefix = "bravivex/v1/identity/";
-    // #45: Initial identity to reuse
+    // Initial identity to reuse
     private Nethermind.Libp2p.Core.Identity? _initialIdentity;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="LibP2pNetworkAdapter"/> class.
     /// </summary>
     /// <param name="settings">libp2p configuration settings.</param>
-    /// <param name="peerCache">Optional peer cache for persistent peer discovery (Issue 4.4).</param>
-    /// <param name="validator">Optional network-level message validator (#57).</param>
-    /// <param name="peerScoreManager">Optional peer reputation manager (#57).</param>
-    /// <param name="statisticsStore">Optional persistent statistics store (#46).</param>
+    /// <param name="peerCache">Optional peer cache for persistent peer discovery.</param>
+    /// <param name="validator">Optional network-level message validator.</param>
+    /// <param name="peerScoreManager">Optional peer reputation manager.</param>
+    /// <param name="statisticsStore">Optional persistent statistics store.</param>
     /// <param name="logger">Optional logger instance.</param>
     public LibP2pNetworkAdapter(
         LibP2pSettings? settings = null,
@@ -110,15 +110,15 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
         _statisticsStore = statisticsStore;
         _logger = logger;
         _defaultTtl = _settings.DefaultMessageTtl;
-        // #45: Store initial identity for reuse
+        // Store initial identity for reuse
         _initialIdentity = identity;
-        // #50: Bound the dedup cache (was unbounded growth). Size-limited with expiration scan.
+        // Bound the dedup cache. Size-limited with expiration scan.
         _seenMessages = new MemoryCache(new MemoryCacheOptions
         {
             SizeLimit = 100_000,
             ExpirationScanFrequency = TimeSpan.FromMinutes(5),
         });
-        // #112: Initialize shared identity records cache
+        // Initialize shared identity records cache
         _identityRecords = new MemoryCache(new MemoryCacheOptions
         {
             SizeLimit = 10000,
@@ -147,7 +147,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
 
             _logger?.LogInformation("Initializing libp2p peer...");
 
-            // #51: Create service collection for libp2p
+            // Create service collection for libp2p
             ServiceCollection services = new ServiceCollection();
             services.AddLibp2p(builder => builder.WithPubsub());
 
@@ -165,7 +165,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
             // Get peer factory from DI
             IPeerFactory peerFactory = _serviceProvider.GetRequiredService<IPeerFactory>();
 
-            // Issue 10.1: Persist the peer identity. A freshly generated identity changes the
+            // Persist the peer identity. A freshly generated identity changes the
             // PeerId every run and breaks bootstrap/relay address-book continuity. Load the
             // stored key when available, otherwise generate one and persist it so the PeerId is stable.
             Nethermind.Libp2p.Core.Identity? persistedIdentity = _initialIdentity
@@ -190,7 +190,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
             await _router.StartAsync(_localPeer, ct).ConfigureAwait(false);
             _logger?.LogInformation("Pubsub router started");
 
-            // Issue 4.4: Load cached peers and persist discovered peers
+            // Load cached peers and persist discovered peers
             int connectedCount = 0;
             if (_peerCache is not null)
             {
@@ -209,10 +209,10 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
                             // stall startup beyond BootstrapTimeoutSeconds.
                             timeoutCts.CancelAfter(TimeSpan.FromSeconds(_settings.BootstrapTimeoutSeconds));
 
-                            // Attempt to reconnect to cached peer (Issue 4.4)
+                            // Attempt to reconnect to cached peer
                             await _localPeer.DialAsync(multiAddr, timeoutCts.Token).ConfigureAwait(false);
 
-                            // #52: Track cached peer in deduplication sets
+                            // Track cached peer in deduplication sets
                             string? cachedPeerId = ExtractPeerId(cachedPeer);
                             string? cachedIpPort = ExtractIpPort(cachedPeer);
                             // A cached entry whose IP:port is already tracked is removed from the
@@ -262,7 +262,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
             // Connect to additional bootstrap peers for peer discovery
             foreach (string peer in _settings.BootstrapPeers)
             {
-                // #52: Skip if this peer is already connected (cached peers count too)
+                // Skip if this peer is already connected (cached peers count too)
                 string? peerId = ExtractPeerId(peer);
                 string? ipPort = ExtractIpPort(peer);
 
@@ -287,7 +287,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
 
                     await _localPeer.DialAsync(multiAddr, timeoutCts.Token).ConfigureAwait(false);
 
-                    // #52: Track connected peer to deduplicate
+                    // Track connected peer to deduplicate
                     if (peerId is not null && _connectedPeers.TryAdd(peerId, 0))
                     {
                         if (ipPort is not null) _connectedIpAddresses.TryAdd(ipPort, 0);
@@ -319,7 +319,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
                 _logger?.LogWarning("Could not connect to any bootstrap peers");
             }
 
-            // #77: Start mDNS peer discovery for local network communication
+            // Start mDNS peer discovery for local network communication
             if (_settings.EnableMdns)
             {
                 try
@@ -340,7 +340,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
                 }
             }
 
-            // #60: Start NAT traversal detection (external IP, relay servers)
+            // Start NAT traversal detection (external IP, relay servers)
             if (_settings.NatTraversal.EnableNatDetection)
             {
                 try
@@ -354,7 +354,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
                 }
             }
 
-            // #46: Load persistent counters on startup
+            // Load persistent counters on startup
             if (_statisticsStore is not null)
             {
                 try
@@ -383,7 +383,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
                 identity.PeerId);
 
             // Start a light periodic peer-maintenance loop when bootstrap peers/discovery
-            // are configured, so churn is repaired without a notification storm (#60).
+            // are configured, so churn is repaired without a notification storm.
             if (!string.IsNullOrWhiteSpace(_settings.BootstrapPeersUrl) || _settings.BootstrapPeers.Count > 0)
             {
                 try
@@ -407,7 +407,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
     }
 
     /// <summary>
-    /// Identity persistence (Issue 10.1). Loads an existing libp2p private key from the
+    /// Identity persistence. Loads an existing libp2p private key from the
     /// configured store (<see cref="LibP2pSettings.LibP2pIdentityPath"/>, falling back to
     /// <see cref="LibP2pSettings.IdentityStoragePath"/>), importing it so the resulting
     /// PeerId is stable across restarts. When no key is present, a new identity is
@@ -484,7 +484,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
         }
     }
 
-    // Issue 10.1: Lightweight, dependency-safe identity key bridging. The Nethermind libp2p
+    // Lightweight, dependency-safe identity key bridging. The Nethermind libp2p
     // Identity class does not expose a first-class "export/import private key" API in all
     // versions, so we probe a small set of well-known names via reflection and report
     // failure when unavailable.
@@ -565,7 +565,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
         return false;
     }
 
-    /// <summary>Periodic peer maintenance: refresh bootstrap peer list & reconnect when below target (#60).</summary>
+    /// <summary>Periodic peer maintenance: refresh bootstrap peer list & reconnect when below target.</summary>
     private async Task MaintainPeersAsync(CancellationToken ct)
     {
         while (!ct.IsCancellationRequested)
@@ -689,10 +689,10 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
         byte[] data = JsonSerializer.SerializeToUtf8Bytes(envelope);
         topic.Publish(data);
 
-        // #46: Persist sent counter
+        // Persist sent counter
         Interlocked.Increment(ref _messagesSent);
         PersistCounterAsync("messages_sent", _messagesSent);
-        // Store-and-forward (#109), loopback half: the pubsub router does not echo our own
+        // Store-and-forward, loopback half: the pubsub router does not echo our own
         // published messages back to our own subscribers. So when an in-process subscriber
         // exists for this recipient, deliver directly to it; otherwise queue the message
         // until a subscriber for this recipient appears.
@@ -742,7 +742,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
         GetOrCreateTopic(topicName);
         _logger?.LogInformation("Subscribed to topic {Topic}", topicName);
 
-        // #109: Deliver queued messages first (store-and-forward), then stream new ones.
+        // Deliver queued messages first (store-and-forward), then stream new ones.
         if (_pending.TryGetValue(keyHashHex, out ConcurrentQueue<NetworkMessage>? queue))
         {
             while (queue.TryDequeue(out NetworkMessage? queued))
@@ -781,10 +781,10 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
             };
         }
 
-        // #52: Use deduplicated connected peer count
+        // Use deduplicated connected peer count
         int peerCount = _connectedPeers.Count;
 
-        // Issue 10.1: Include NAT/relay transparency in the status in addition to the peer count.
+        // Include NAT/relay transparency in the status in addition to the peer count.
         string natStatus = _natManager?.CurrentStatus?.Description ?? "NAT detection disabled";
         string statusMsg = $"PeerId: {_localPeer.Identity.PeerId} | {natStatus}";
 
@@ -830,7 +830,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
         ObjectDisposedException.ThrowIf(_isDisposed, this);
         await EnsureInitializedAsync(ct).ConfigureAwait(false);
 
-        // #116: Drop any components that follow "/p2p/<peer id>" before dialing, so the
+        // Drop any components that follow "/p2p/<peer id>" before dialing, so the
         // dial target ends with the peer ID.
         string dialAddr = SanitizeDialAddress(multiaddress);
         Multiaddress multiAddr = Multiaddress.Decode(dialAddr);
@@ -840,7 +840,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
     }
 
     /// <summary>
-    /// #116: Prepare a multiaddress for dialing by keeping everything up to and including
+    /// Prepare a multiaddress for dialing by keeping everything up to and including
     /// the "/p2p/&lt;peer id&gt;" component and dropping anything after it
     /// (e.g. "/ip4/203.0.113.4/tcp/4001/p2p/12D3KooW...").
     /// </summary>
@@ -886,15 +886,13 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
         {
             // Look for /ip4/ or /ip6/
             int ipIndex = multiaddress.IndexOf("/ip4/", StringComparison.Ordinal);
-            bool isIpv6 = false;
             if (ipIndex < 0)
             {
                 ipIndex = multiaddress.IndexOf("/ip6/", StringComparison.Ordinal);
-                isIpv6 = true;
             }
             if (ipIndex < 0) return null;
 
-            int prefixLen = isIpv6 ? 5 : 5; // "/ip4/" and "/ip6/" are both 5 chars
+            int prefixLen = 5; // "/ip4/" and "/ip6/" are both 5 chars
             int ipEnd = multiaddress.IndexOf('/', ipIndex + prefixLen);
             if (ipEnd < 0) return null;
 
@@ -976,7 +974,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
                 TTL = TimeSpan.FromSeconds(envelope.TtlSeconds),
             };
 
-            // #57: Network-level validation (PoW + broadcast spam only - loose pre-filter)
+            // Network-level validation (PoW + broadcast spam only - loose pre-filter)
             if (_validator is not null)
             {
                 NetworkValidationResult validityResult = await _validator.ValidateAsync(msg).ConfigureAwait(false);
@@ -994,7 +992,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
                     msg.Id, validityResult.VerifiedDifficulty);
             }
 
-            // #46: Persist received counter
+            // Persist received counter
             Interlocked.Increment(ref _messagesReceived);
             PersistCounterAsync("messages_received", _messagesReceived);
 
@@ -1014,7 +1012,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
     }
 
     /// <summary>
-    /// Get network-level validation statistics (#57)
+    /// Get network-level validation statistics
     /// </summary>
     public (long Accepted, long Rejected) GetValidationStats()
     {
@@ -1027,7 +1025,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
     }
 
     /// <summary>
-    /// #43: Exposes seen messages statistics
+    /// Exposes seen messages statistics
     /// </summary>
     public (long Count, long? MemoryBytes) GetSeenMessagesStats()
     {
@@ -1038,7 +1036,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
     }
 
     /// <summary>
-    /// #43: Triggers cache compaction to remove expired entries
+    /// Triggers cache compaction to remove expired entries
     /// </summary>
     public void CompactSeenMessages()
     {
@@ -1052,7 +1050,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
         ObjectDisposedException.ThrowIf(_isDisposed, this);
         await EnsureInitializedAsync(ct).ConfigureAwait(false);
 
-        // #112: Verify signature before publishing to prevent forged records
+        // Verify signature before publishing to prevent forged records
         if (!record.VerifySignature())
         {
             throw new InvalidOperationException("Identity record has invalid signature");
@@ -1100,7 +1098,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
             _identityRecords.Remove(keyHashHex);
         }
 
-        // #112: Request identity record from network by subscribing to identity topic
+        // Request identity record from network by subscribing to identity topic
         // and actively waiting for the record to arrive (with timeout)
         string topicName = GetIdentityTopicName(keyHash);
         // Subscribing attaches OnIdentityRecordReceived, which fills _identityRecords; the loop
@@ -1158,7 +1156,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
         {
             IdentityRecord record = IdentityRecord.Deserialize(data);
 
-            // #112: Use record.VerifySignature() — RSA/ECDSA cannot use hash comparison alone
+            // Use record.VerifySignature() — RSA/ECDSA cannot use hash comparison alone
             if (!record.VerifySignature())
             {
                 _logger?.LogDebug("Received identity record with invalid signature");
@@ -1174,7 +1172,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
             // Store the identity record
             string keyHashHex = Convert.ToHexString(record.KeyHash);
 
-            // #84: Compare with existing cached record - only update if newer
+            // Compare with existing cached record - only update if newer
             IdentityRecord? existingRecord = _identityRecords.Get<IdentityRecord>(keyHashHex);
             // Only a strictly newer UpdatedAt replaces the cached record; an equal one keeps the
             // existing entry. The cache entry lasts 1 hour regardless of the record's own expiry.
@@ -1254,7 +1252,7 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
 
         _isDisposed = true;
 
-        // #60: Stop the peer-maintenance loop before tearing down libp2p.
+        // Stop the peer-maintenance loop before tearing down libp2p.
         try
         {
             // Background loops are cancelled before the service provider is disposed, so they stop
@@ -1267,11 +1265,11 @@ public sealed class LibP2pNetworkAdapter : INetworkAdapter, IAsyncDisposable
 
         _peerMaintCts?.Dispose();
 
-        // #77: Stop mDNS discovery.
+        // Stop mDNS discovery.
         _mdnsCts?.Cancel();
         _mdnsCts?.Dispose();
 
-        // #60: Stop NAT traversal detection.
+        // Stop NAT traversal detection.
         if (_natManager is not null)
         {
             await _natManager.DisposeAsync().ConfigureAwait(false);

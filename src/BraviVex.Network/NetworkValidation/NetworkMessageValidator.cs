@@ -28,7 +28,7 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
 {
     private readonly IMessageCrypto _messageCrypto;
     private readonly IProofOfWork _proofOfWork;
-    private readonly IPaymentVerifier _paymentVerifier;
+    private readonly IPaymentVerifier? _paymentVerifier;
     private readonly IWhitelistCommitmentProvider? _commitmentProvider;
     private readonly int _minDifficulty;
     private readonly int _reducedDifficulty;
@@ -55,7 +55,7 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
         IMessageCrypto messageCrypto,
         IProofOfWork proofOfWork,
         int minDifficulty = 10,
-        int reducedDifficulty = 5,
+        int reducedDifficulty = DefaultReducedDifficulty,
         TimeSpan? maxMessageAge = null,
         IPaymentVerifier? paymentVerifier = null,
         ILogger<NetworkMessageValidator>? logger = null,
@@ -63,7 +63,7 @@ public sealed class NetworkMessageValidator : INetworkMessageValidator
     {
         _messageCrypto = messageCrypto ?? throw new ArgumentNullException(nameof(messageCrypto));
         _proofOfWork = proofOfWork ?? throw new ArgumentNullException(nameof(proofOfWork));
-        _paymentVerifier = paymentVerifier!; // Can be null — checked at usage site
+        _paymentVerifier = paymentVerifier; // Can be null — checked at usage site
         _minDifficulty = minDifficulty;
         _reducedDifficulty = reducedDifficulty;
         _maxMessageAge = maxMessageAge ?? TimeSpan.FromHours(24);
