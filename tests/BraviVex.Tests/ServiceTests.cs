@@ -11,7 +11,7 @@ using MimeKit;
 
 namespace BraviVex.Tests;
 
-/// <summary>Runs the service program (007_Service) as a process with its own HOME, on loopback ports.</summary>
+/// <summary>Runs the service program (BraviVex.Service) as a process with its own HOME, on loopback ports.</summary>
 internal sealed class ServiceProcess : IDisposable
 {
     private readonly Process _process;
@@ -20,7 +20,7 @@ internal sealed class ServiceProcess : IDisposable
     public ServiceProcess(string home, Dictionary<string, string> environment)
     {
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../007_Service/bin", configuration, "net10.0/BraviVex.Service.dll"));
+        var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src/BraviVex.Service/bin", configuration, "net10.0/BraviVex.Service.dll"));
         var start = new ProcessStartInfo("dotnet", [dll]) { RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["HOME"] = home;
         start.Environment["TMPDIR"] = home;
