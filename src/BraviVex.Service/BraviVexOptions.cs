@@ -205,11 +205,11 @@ namespace BraviVex.Service
         public int MinimumPaymentPercent { get; set; } = 10; // 10% of price required
         public bool AttentionPricingEnabled { get; set; } = false; // Disabled by default (opt-in)
         
-        // Service Authentication (P0 Security)
+        // Service Authentication
         public bool SmtpRequireAuth { get; set; } = true;
         public bool Pop3RequireAuth { get; set; } = true;
         
-        // IMAP Settings (UPGRADE FROM POP3)
+        // IMAP Settings
         public bool ImapEnabled { get; set; } = true;
         public int ImapPort { get; set; } = 1143;
         public bool ImapRequireAuth { get; set; } = true;

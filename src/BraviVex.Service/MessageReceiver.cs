@@ -283,7 +283,7 @@ public sealed class MessageReceiver : BackgroundService
     {
         // Anonymous object property order fixes the JSON field order, and byte arrays are Base64
         // text, so the hashed bytes depend on both.
-        var json = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new
+        return System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new
         {
             message.Id,
             message.Version,
@@ -299,13 +299,11 @@ public sealed class MessageReceiver : BackgroundService
             message.TimestampMs,
             Signature = Convert.ToBase64String(message.Signature)
         });
-        return json;
     }
 
     private static string FormatSenderAddress(byte[] signingPublicKey)
     {
-        var address = new BraviVexAddress(signingPublicKey);
-        return address.Address;
+        return new BraviVexAddress(signingPublicKey).Address;
     }
 
     /// <summary>

@@ -101,7 +101,7 @@ try
 
     // ===== Service Configuration =====
 
-    builder.Services.Configure<BraviVexOptions>(builder.Configuration.GetSection("BraviVex"));
+    builder.Services.Configure<BraviVexOptions>(builder.Configuration.GetSection(BraviVexOptions.SectionName));
 
     // ===== Core Services =====
 
@@ -275,9 +275,7 @@ try
 
         // 创建网络适配器
         var libp2pLogger = sp.GetService<ILogger<LibP2pNetworkAdapter>>();
-        var adapter = new LibP2pNetworkAdapter(settings, peerCache, null, null, statsStore, libp2pLogger, null);
-
-        return adapter;
+        return new LibP2pNetworkAdapter(settings, peerCache, null, null, statsStore, libp2pLogger, null);
     });
 
     Log.Information("LibP2p network adapter initialized");
