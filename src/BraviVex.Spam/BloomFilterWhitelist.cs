@@ -111,8 +111,7 @@ public sealed class BloomFilterWhitelist : IWhitelistFilter
         // Derive address from key for lookup
         try
         {
-            var recipient = new BraviVexAddress(senderSigningKey);
-            return MightBeWhitelisted(recipient.Address);
+            return MightBeWhitelisted(new BraviVexAddress(senderSigningKey).Address);
         }
         catch
         {

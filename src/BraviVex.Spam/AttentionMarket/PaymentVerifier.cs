@@ -95,18 +95,16 @@ public sealed class InMemoryPaymentVerifier : IPaymentVerifier
         var paymentHashHex = Convert.ToHexString(proof.PaymentHash).ToLowerInvariant();
         // Used hashes are shared by all recipients, so a proof paid to one recipient cannot be
         // shown to others as well.
-        var used = _usedPayments;
-
         // HashSet is not thread-safe. The lock makes the check and the add one step, so only one
         // of several concurrent calls with the same hash succeeds.
-        lock (used)
+        lock (_usedPayments)
         {
-            if (used.Contains(paymentHashHex))
+            if (_usedPayments.Contains(paymentHashHex))
             {
                 return Task.FromResult(PaymentVerificationResult.Failure("Payment proof has already been used"));
             }
             // Recorded hashes never expire. Only Clear or ClearUsedPayments removes them.
-            used.Add(paymentHashHex);
+            _usedPayments.Add(paymentHashHex);
         }
 
         // An amount between the minimum and the price yields a partial factor, and anything at or

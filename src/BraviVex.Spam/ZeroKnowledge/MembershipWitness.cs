@@ -19,10 +19,8 @@ public sealed class MembershipWitness
     {
         LeafIndex = leafIndex;
         LeafHash = leafHash ?? throw new ArgumentNullException(nameof(leafHash));
-        List<byte[]> siblingHashesList = siblingHashes?.ToList() ?? throw new ArgumentNullException(nameof(siblingHashes));
-        SiblingHashes = siblingHashesList;
-        List<bool> pathIndicesList = pathIndices?.ToList() ?? throw new ArgumentNullException(nameof(pathIndices));
-        PathIndices = pathIndicesList;
+        SiblingHashes = siblingHashes?.ToList() ?? throw new ArgumentNullException(nameof(siblingHashes));
+        PathIndices = pathIndices?.ToList() ?? throw new ArgumentNullException(nameof(pathIndices));
 
         // The verifier pairs each sibling with its flag by position, so the two lists must line
         // up.

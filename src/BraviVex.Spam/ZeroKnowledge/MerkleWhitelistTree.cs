@@ -284,8 +284,7 @@ public sealed class MerkleWhitelistTree
             layers.Add(layer);
         }
 
-        var tree = new MerkleWhitelistTree(layers, treeDepth);
-        return tree;
+        return new MerkleWhitelistTree(layers, treeDepth);
     }
 
     /// <summary>
@@ -294,7 +293,7 @@ public sealed class MerkleWhitelistTree
     private MerkleWhitelistTree(List<List<byte[]>> layers, int treeDepth)
     {
         _layers = layers;
-        _leaves = layers[0]!;
+        _leaves = layers[0];
         _treeDepth = treeDepth;
     }
 }

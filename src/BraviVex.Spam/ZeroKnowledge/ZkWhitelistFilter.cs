@@ -84,14 +84,12 @@ public sealed class ZkWhitelistFilter : IWhitelistFilter
 
     public bool MightBeWhitelisted(string senderAddress)
     {
-        TrustLevel trustLevel = GetTrustLevel(senderAddress);
-        return trustLevel is TrustLevel.Whitelisted;
+        return GetTrustLevel(senderAddress) is TrustLevel.Whitelisted;
     }
 
     public bool MightBeWhitelisted(byte[] senderSigningKey)
     {
-        TrustLevel trustLevel = GetTrustLevel(senderSigningKey);
-        return trustLevel is TrustLevel.Whitelisted;
+        return GetTrustLevel(senderSigningKey) is TrustLevel.Whitelisted;
     }
 
     public async Task RebuildAsync()
