@@ -370,7 +370,7 @@ public static class NetworkPayloadParser
 
         return new ProofOfWork
         {
-            Algorithm = dto.Algorithm ?? "sha256",
+            Algorithm = dto.Algorithm ?? HashcashProofOfWork.AlgorithmName,
             Difficulty = dto.Difficulty,
             Nonce = Convert.FromBase64String(dto.Nonce ?? ""),
             MessageHash = Convert.FromBase64String(dto.MessageHash ?? ""),
